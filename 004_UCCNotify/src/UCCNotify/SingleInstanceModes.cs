@@ -1,0 +1,11 @@
+namespace UCCNotify
+{
+    /// <summary>
+    /// NotInited is the default value, zero.
+    /// </summary>
+    public enum SingleInstanceModes
+    {
+        NotInited,
+        ForEveryUser
+    }
+}
