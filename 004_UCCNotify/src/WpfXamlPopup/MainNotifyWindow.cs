@@ -847,7 +847,7 @@ namespace WpfXamlPopup
                 ExtendedNotifyIcon.targetNotifyIcon.Text = "IXVEVO Unify";
                 // The icon is created hidden; ShowNotifyIcon controls visibility.
                 ExtendedNotifyIcon.targetNotifyIcon.Visible = false;
-                Stream iconStream = Application.GetResourceStream(new Uri("pack://application:,,/Images/RedOrb.ico")).Stream;
+                Stream iconStream = Application.GetResourceStream(new Uri("pack://application:,,,/Images/RedOrb.ico")).Stream;
                 ExtendedNotifyIcon.targetNotifyIcon.Icon = new Icon(iconStream);
             }
             catch (Exception ex)

@@ -13,7 +13,6 @@ using System.Windows.Forms;
 using UCCNotify.UCCClients;
 using UCCNotify.UCCFunctionKeys;
 using UCCNotify.UCCIO;
-using UCCNotify.UCCNativeMethods;
 using UCCNotify.UCCUtilities;
 using UCCNotify.UCCWindowHooks;
 using Keyboard = IXVEVO.Collaboration.Keyboard;

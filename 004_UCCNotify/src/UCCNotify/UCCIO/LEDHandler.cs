@@ -230,9 +230,9 @@ namespace UCCNotify.UCCIO
 
         /// <summary>
         /// Returns the lights to idle; true reads the microphone mute from the system audio, false
-        /// forces it off.
+        /// forces it off, null keeps it. With updateDevice false only the flags change.
         /// </summary>
-        public void LED_Default(bool updateMicrophoneStatus)
+        public void LED_Default(bool? updateMicrophoneStatus = null, bool updateDevice = true)
         {
             Global.Log.TraceIn("LED_State:" + LED_StateIndicator.ToString());
 
@@ -247,7 +247,7 @@ namespace UCCNotify.UCCIO
                 {
                     MicrophoneMuteState = CoreAudioHandler.Instance.GetMicMuteGlobalStatus();
                 }
-                else
+                else if (updateMicrophoneStatus == false)
                 {
                     MicrophoneMuteState = false;
                 }
@@ -258,7 +258,8 @@ namespace UCCNotify.UCCIO
 
                 SystemVolumeControl = false;
 
-                LEDHandler.Instance.UpdateLEDStatus();
+                if (updateDevice)
+                    LEDHandler.Instance.UpdateLEDStatus();
             }
             LED_StateIndicator = (int)LEDState.Default;
             Global.Log.TraceOut();

@@ -402,12 +402,12 @@ namespace UCCNotify.UCCUtilities
                 if (CoreAudioHandler.Instance.GetSpeakerMuteGlobalStatus())
                     LEDHandler.Instance.MuteSystemAudio();
                 else
-                    LEDHandler.Instance.UnMuteSystemAudio();
+                    LEDHandler.Instance.UnMuteSystemAudio(true);
 
                 if (CoreAudioHandler.Instance.GetMicMuteGlobalStatus())
                     LEDHandler.Instance.MuteMicrophone();
                 else
-                    LEDHandler.Instance.UnMuteMicrophone();
+                    LEDHandler.Instance.UnMuteMicrophone(true);
             }
             Global.Log.TraceOut();
         }
@@ -528,15 +528,15 @@ namespace UCCNotify.UCCUtilities
         /// <param name="declineCall"></param>
         public static void ClearingUCCLEDS(bool declineCall = false)
         {
-            // Share and video updates are deferred with allowDeviceUpdate false, so the device is
+            // Share and video updates are deferred with commit false, so the device is
             // written once by LED_Default.
-            LEDHandler.Instance.ShareScreenOff(allowDeviceUpdate: false);
-            LEDHandler.Instance.UnmuteVideo(allowDeviceUpdate: false);
+            LEDHandler.Instance.ShareScreenOff(commit: false);
+            LEDHandler.Instance.UnmuteVideo(commit: false);
             // The microphone is unmuted only for a declined call; otherwise its current mute state
             // is kept.
             if (declineCall)
             {
-                LEDHandler.Instance.UnMuteMicrophone(allowDeviceUpdate: false);
+                LEDHandler.Instance.UnMuteMicrophone(commit: false);
             }
             LEDHandler.Instance.LED_Default();
         }
@@ -549,10 +549,10 @@ namespace UCCNotify.UCCUtilities
             // The device is not updated at each step; MeetingUnavailable is the last step and is
             // left to write the final state.
             LEDHandler.Instance.LED_Default(updateDevice: false);
-            LEDHandler.Instance.ShareScreenOff(allowDeviceUpdate: false);
-            LEDHandler.Instance.UnmuteVideo(allowDeviceUpdate: false);
-            LEDHandler.Instance.UnMuteMicrophone(allowDeviceUpdate: false);
-            LEDHandler.Instance.UnMuteSystemAudio(allowDeviceUpdate: false);
+            LEDHandler.Instance.ShareScreenOff(commit: false);
+            LEDHandler.Instance.UnmuteVideo(commit: false);
+            LEDHandler.Instance.UnMuteMicrophone(commit: false);
+            LEDHandler.Instance.UnMuteSystemAudio(commit: false);
             LEDHandler.Instance.MeetingUnavailable();
         }
 

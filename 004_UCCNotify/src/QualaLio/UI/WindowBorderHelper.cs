@@ -1,0 +1,56 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace QualaLio.UI
+{
+    /// <summary>
+    /// Outlines one monitor with a red frame, to show which screen a share would take.
+    /// </summary>
+    public class WindowBorderHelper
+    {
+        private static readonly Lazy<WindowBorderHelper> instance = new Lazy<WindowBorderHelper>(() => new WindowBorderHelper());
+
+        private Window Chrome;
+
+        public static WindowBorderHelper Instance
+        {
+            get { return instance.Value; }
+        }
+
+        /// <summary>
+        /// Replaces any frame already shown.
+        /// </summary>
+        public void ShowDesktopChrome(System.Windows.Forms.Screen screen)
+        {
+            DisposeChrome();
+            System.Drawing.Rectangle bounds = screen.Bounds;
+            Chrome = new Window()
+            {
+                WindowStyle = WindowStyle.None,
+                AllowsTransparency = true,
+                Background = Brushes.Transparent,
+                Topmost = true,
+                ShowInTaskbar = false,
+                ShowActivated = false,
+                IsHitTestVisible = false,
+                Left = bounds.Left,
+                Top = bounds.Top,
+                Width = bounds.Width,
+                Height = bounds.Height,
+                Content = new Border() { BorderBrush = Brushes.Red, BorderThickness = new Thickness(6) }
+            };
+            Chrome.Show();
+        }
+
+        public void DisposeChrome()
+        {
+            if (Chrome != null)
+            {
+                Chrome.Close();
+                Chrome = null;
+            }
+        }
+    }
+}
