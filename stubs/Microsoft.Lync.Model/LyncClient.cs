@@ -1,0 +1,132 @@
+// Stand-in for the Lync client SDK (Microsoft.Lync.Model), which needs a running Lync client on
+// Windows. This file: the client, its state and contacts. Only the members UCCNotify calls, plus
+// setters and ConversationManager.AddConversation with which a test plays the client's side.
+using System;
+using System.Threading;
+using Microsoft.Lync.Model.Conversation;
+using Microsoft.Lync.Model.Device;
+using Microsoft.Lync.Model.Extensibility;
+
+namespace Microsoft.Lync.Model
+{
+    public enum ClientState { Invalid, SignedIn, SignedOut }
+
+    /// <summary>
+    /// No named value is used; a client that has no capabilities reads (ClientCapabilities)(-1).
+    /// </summary>
+    public enum ClientCapabilities { }
+
+    public enum ContactInformationType { DisplayName }
+
+    /// <summary>
+    /// The one client of this process. It starts signed in, with no conversations.
+    /// </summary>
+    public class LyncClient
+    {
+        private static readonly LyncClient client = new LyncClient();
+        private readonly Automation automation;
+        private ClientState state = ClientState.SignedIn;
+
+        private LyncClient()
+        {
+            ConversationManager = new ConversationManager();
+            DeviceManager = new DeviceManager();
+            automation = new Automation(ConversationManager);
+        }
+
+        public static LyncClient GetClient()
+        {
+            return client;
+        }
+
+        public event EventHandler<ClientStateChangedEventArgs> StateChanged;
+
+        /// <summary>
+        /// Setting a different state raises StateChanged.
+        /// </summary>
+        public ClientState State
+        {
+            get { return state; }
+            set
+            {
+                if (state == value)
+                {
+                    return;
+                }
+                state = value;
+                StateChanged?.Invoke(this, new ClientStateChangedEventArgs(value));
+            }
+        }
+
+        public ClientCapabilities Capabilities { get; set; }
+
+        public ConversationManager ConversationManager { get; private set; }
+
+        public DeviceManager DeviceManager { get; private set; }
+
+        public Automation GetAutomation()
+        {
+            return automation;
+        }
+    }
+
+    public class ClientStateChangedEventArgs : EventArgs
+    {
+        internal ClientStateChangedEventArgs(ClientState newState)
+        {
+            NewState = newState;
+        }
+
+        public ClientState NewState { get; private set; }
+    }
+
+    public class Contact
+    {
+        private readonly string displayName;
+
+        public Contact(string uri, string displayName)
+        {
+            Uri = uri;
+            this.displayName = displayName;
+        }
+
+        public string Uri { get; private set; }
+
+        public object GetContactInformation(ContactInformationType type)
+        {
+            return type == ContactInformationType.DisplayName ? displayName : null;
+        }
+    }
+
+    /// <summary>
+    /// Every Begin call here has finished its work before it returns; this is its result. The
+    /// callback runs on the caller's thread, after the state change and its events.
+    /// </summary>
+    internal class CompletedResult : IAsyncResult
+    {
+        private ManualResetEvent waitHandle;
+
+        private CompletedResult(object asyncState)
+        {
+            AsyncState = asyncState;
+        }
+
+        public object AsyncState { get; private set; }
+
+        public WaitHandle AsyncWaitHandle
+        {
+            get { lock (this) { return waitHandle ?? (waitHandle = new ManualResetEvent(true)); } }
+        }
+
+        public bool CompletedSynchronously { get { return true; } }
+
+        public bool IsCompleted { get { return true; } }
+
+        internal static IAsyncResult Complete(AsyncCallback callback, object asyncState)
+        {
+            IAsyncResult result = new CompletedResult(asyncState);
+            callback?.Invoke(result);
+            return result;
+        }
+    }
+}
