@@ -442,8 +442,7 @@ namespace IXVEVO.Client.Update
                 if (_FS == null)
                 {
                     var root = Path.GetFullPath(destFolder);
-                    // Substring throws on an empty name.
-                    var fi = new FileInfo(Path.Combine(root, Name.Substring(1)));
+                    var fi = new FileInfo(Path.Combine(root, Name));
                     // The resolved path must stay inside root, so names with ".." cannot write
                     // outside the target folder; -1 is returned as the write error.
                     if (!IsUnderFolder(root, fi.FullName))
