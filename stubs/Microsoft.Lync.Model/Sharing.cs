@@ -21,6 +21,11 @@ namespace Microsoft.Lync.Model.Conversation.Sharing
         }
 
         public SharingResourceType Type { get; private set; }
+
+        /// <summary>
+        /// The program's or window's title, shown in the programs choice.
+        /// </summary>
+        public string Name { get; set; }
     }
 
     public class ApplicationSharingModality : Modality
