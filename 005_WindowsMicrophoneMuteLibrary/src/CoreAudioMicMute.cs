@@ -175,7 +175,7 @@ namespace WindowsMicrophoneMuteLibrary
                 }
             }
             muteStatus = IsAudioMute;
-            AudioDevice.ClearReference();
+            AudioDevice?.ClearReference();
             return false;
         }
 
