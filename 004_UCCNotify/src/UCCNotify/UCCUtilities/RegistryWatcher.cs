@@ -65,6 +65,7 @@ namespace UCCNotify.UCCUtilities
         private void Watch()
         {
             IntPtr hKey = IntPtr.Zero;
+            bool keyMissing = false;
             try
             {
                 while (Running)
@@ -75,17 +76,23 @@ namespace UCCNotify.UCCUtilities
                         if (WindowsApi.RegOpenKeyEx(new IntPtr(unchecked((int)Root)), SubKey, 0, WindowsApi.KEY_READ | WindowsApi.KEY_WOW64_64KEY, out hKey) != 0)
                         {
                             hKey = IntPtr.Zero;
+                            keyMissing = true;
                             WindowsApi.WaitForSingleObject(NotifyEvent, 1000);
                             continue;
                         }
+                        if (keyMissing)
+                        {
+                            keyMissing = false;
+                            RegistryChanged?.Invoke();
+                        }
                     }
 
-                    // A key deleted while watched fails to re-arm; it is then opened anew.
+                    // A key deleted while watched (its deletion was already signalled) fails to
+                    // re-arm; it is then opened anew.
                     if (WindowsApi.RegNotifyChangeKeyValue(hKey, WatchSubtree, (int)(RegistryNotifyAttributes.REG_NOTIFY_CHANGE_NAME | RegistryNotifyAttributes.REG_NOTIFY_CHANGE_LAST_SET), NotifyEvent, true) != 0)
                     {
                         WindowsApi.RegCloseKey(hKey);
                         hKey = IntPtr.Zero;
-                        RegistryChanged?.Invoke();
                         continue;
                     }
 
