@@ -76,35 +76,35 @@ namespace Microsoft.Lync.Model.Conversation.AudioVideo
 
         public IAsyncResult BeginStart(AsyncCallback callback, object asyncState)
         {
-            Change(ChannelState.Send, false);
-            return CompletedResult.Complete(callback, asyncState);
+            return OperationResult.Start(() => Change(ChannelState.Send, false), callback, asyncState);
         }
 
         /// <summary>
-        /// The End calls have nothing left to do: the operation finished inside its Begin call.
+        /// The End calls wait until the operation has finished.
         /// </summary>
         public void EndStart(IAsyncResult result)
         {
+            result.AsyncWaitHandle.WaitOne();
         }
 
         public IAsyncResult BeginPause(AsyncCallback callback, object asyncState)
         {
-            Change(state, true);
-            return CompletedResult.Complete(callback, asyncState);
+            return OperationResult.Start(() => Change(state, true), callback, asyncState);
         }
 
         public void EndPause(IAsyncResult result)
         {
+            result.AsyncWaitHandle.WaitOne();
         }
 
         public IAsyncResult BeginResume(AsyncCallback callback, object asyncState)
         {
-            Change(state, false);
-            return CompletedResult.Complete(callback, asyncState);
+            return OperationResult.Start(() => Change(state, false), callback, asyncState);
         }
 
         public void EndResume(IAsyncResult result)
         {
+            result.AsyncWaitHandle.WaitOne();
         }
 
         private void Change(ChannelState newState, bool newPaused)

@@ -1,6 +1,7 @@
 // Stand-in for the Lync client SDK (Microsoft.Lync.Model.Conversation): conversations, their
-// participants and modalities, held in memory. A state set here, by a Begin call or by a test
-// playing the other side, raises the event that goes with it, on the caller's thread.
+// participants and modalities, held in memory. A state set here raises the event that goes with
+// it: set by a test playing the other side, on the caller's thread; set by Accept or a Begin call,
+// on a thread-pool thread after the call has returned.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -130,9 +131,12 @@ namespace Microsoft.Lync.Model.Conversation
             }
         }
 
+        /// <summary>
+        /// The first participant is self.
+        /// </summary>
         public Participant AddParticipant(Contact contact)
         {
-            Participant participant = new Participant(this, contact);
+            Participant participant = new Participant(this, contact, participants.Count == 0);
             participants.Add(participant);
             return participant;
         }
@@ -166,14 +170,18 @@ namespace Microsoft.Lync.Model.Conversation
         private readonly Conversation conversation;
         private bool isMuted;
 
-        internal Participant(Conversation conversation, Contact contact)
+        /// <summary>
+        /// Self takes part in the conversation's own audio/video and sharing modalities; any other
+        /// participant has its own.
+        /// </summary>
+        internal Participant(Conversation conversation, Contact contact, bool self)
         {
             this.conversation = conversation;
             Contact = contact;
             Modalities = new Dictionary<ModalityTypes, Modality>
             {
-                { ModalityTypes.AudioVideo, new AVModality(conversation) },
-                { ModalityTypes.ApplicationSharing, new ApplicationSharingModality(conversation) },
+                { ModalityTypes.AudioVideo, self ? conversation.Modalities[ModalityTypes.AudioVideo] : new AVModality(conversation) },
+                { ModalityTypes.ApplicationSharing, self ? conversation.Modalities[ModalityTypes.ApplicationSharing] : new ApplicationSharingModality(conversation) },
             };
         }
 
@@ -218,8 +226,7 @@ namespace Microsoft.Lync.Model.Conversation
         /// </summary>
         public IAsyncResult BeginSetMute(bool mute, AsyncCallback callback, object asyncState)
         {
-            IsMuted = mute;
-            return CompletedResult.Complete(callback, asyncState);
+            return OperationResult.Start(() => IsMuted = mute, callback, asyncState);
         }
     }
 
@@ -256,7 +263,8 @@ namespace Microsoft.Lync.Model.Conversation
 
         /// <summary>
         /// Setting a different state raises ActionAvailabilityChanged for each action it makes
-        /// available or unavailable, and then ModalityStateChanged.
+        /// available or unavailable, and then ModalityStateChanged. A call that connects reports
+        /// the client's active audio device as its default microphone.
         /// </summary>
         public ModalityState State
         {
@@ -267,6 +275,10 @@ namespace Microsoft.Lync.Model.Conversation
                 if (oldState == value)
                 {
                     return;
+                }
+                if (value == ModalityState.Connected && this is AVModality)
+                {
+                    Properties[ModalityProperty.DefaultMicrophone] = LyncClient.GetClient().DeviceManager.ActiveAudioDevice.Name;
                 }
                 List<ModalityAction> available = Actions.Where(CanInvoke).ToList();
                 state = value;
@@ -298,7 +310,7 @@ namespace Microsoft.Lync.Model.Conversation
         /// </summary>
         public void Accept()
         {
-            State = ModalityState.Connected;
+            OperationResult.Start(Activate, null, null);
         }
 
         /// <summary>
@@ -321,13 +333,31 @@ namespace Microsoft.Lync.Model.Conversation
 
         public IAsyncResult BeginRetrieve(AsyncCallback callback, object asyncState)
         {
-            return Change(ModalityState.Connected, callback, asyncState);
+            return OperationResult.Start(Activate, callback, asyncState);
         }
 
         private IAsyncResult Change(ModalityState newState, AsyncCallback callback, object asyncState)
         {
-            State = newState;
-            return CompletedResult.Complete(callback, asyncState);
+            return OperationResult.Start(() => State = newState, callback, asyncState);
+        }
+
+        /// <summary>
+        /// The client keeps one call active: answering or retrieving a call first puts any other
+        /// conversation's connected call on hold.
+        /// </summary>
+        private void Activate()
+        {
+            if (Conversation.Manager != null && this == Conversation.Modalities[ModalityTypes.AudioVideo])
+            {
+                foreach (Conversation other in Conversation.Manager.Conversations.Where(c => c != Conversation).ToList())
+                {
+                    if (other.Modalities[ModalityTypes.AudioVideo].State == ModalityState.Connected)
+                    {
+                        other.Modalities[ModalityTypes.AudioVideo].State = ModalityState.OnHold;
+                    }
+                }
+            }
+            State = ModalityState.Connected;
         }
     }
 

@@ -3,6 +3,7 @@
 // setters and ConversationManager.AddConversation with which a test plays the client's side.
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Lync.Model.Conversation;
 using Microsoft.Lync.Model.Device;
 using Microsoft.Lync.Model.Extensibility;
@@ -99,33 +100,42 @@ namespace Microsoft.Lync.Model
     }
 
     /// <summary>
-    /// Every Begin call here has finished its work before it returns; this is its result. The
-    /// callback runs on the caller's thread, after the state change and its events.
+    /// Every Begin call here, and Accept, returns at once, as with the real client; this is its
+    /// result. The work (the state change and its events) runs on a thread-pool thread, one
+    /// operation after another in the order they were started; then the result completes and the
+    /// callback runs on that thread.
     /// </summary>
-    internal class CompletedResult : IAsyncResult
+    internal class OperationResult : IAsyncResult
     {
-        private ManualResetEvent waitHandle;
+        private static readonly object Gate = new object();
+        private static Task last = Task.FromResult(0);
+        private readonly ManualResetEvent waitHandle = new ManualResetEvent(false);
 
-        private CompletedResult(object asyncState)
+        private OperationResult(object asyncState)
         {
             AsyncState = asyncState;
         }
 
         public object AsyncState { get; private set; }
 
-        public WaitHandle AsyncWaitHandle
+        public WaitHandle AsyncWaitHandle { get { return waitHandle; } }
+
+        public bool CompletedSynchronously { get { return false; } }
+
+        public bool IsCompleted { get { return waitHandle.WaitOne(0); } }
+
+        internal static IAsyncResult Start(Action work, AsyncCallback callback, object asyncState)
         {
-            get { lock (this) { return waitHandle ?? (waitHandle = new ManualResetEvent(true)); } }
-        }
-
-        public bool CompletedSynchronously { get { return true; } }
-
-        public bool IsCompleted { get { return true; } }
-
-        internal static IAsyncResult Complete(AsyncCallback callback, object asyncState)
-        {
-            IAsyncResult result = new CompletedResult(asyncState);
-            callback?.Invoke(result);
+            OperationResult result = new OperationResult(asyncState);
+            lock (Gate)
+            {
+                last = last.ContinueWith(previous =>
+                {
+                    work();
+                    result.waitHandle.Set();
+                    callback?.Invoke(result);
+                }, TaskScheduler.Default);
+            }
             return result;
         }
     }

@@ -72,9 +72,11 @@ namespace Microsoft.Lync.Model.Conversation.Sharing
 
         public IAsyncResult BeginShareResources(SharingResource resource, AsyncCallback callback, object asyncState)
         {
-            Sharer = Conversation.SelfParticipant;
-            State = ModalityState.Connected;
-            return CompletedResult.Complete(callback, asyncState);
+            return OperationResult.Start(() =>
+            {
+                Sharer = Conversation.SelfParticipant;
+                State = ModalityState.Connected;
+            }, callback, asyncState);
         }
     }
 
