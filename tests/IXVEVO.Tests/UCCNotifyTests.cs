@@ -147,8 +147,8 @@ namespace IXVEVO.Tests
     }
 
     // CoreAudioHandler is one per process and polls the endpoints file for good: it gets endpoint
-    // ids of its own and, as in the program, listeners for its whole life (a mic event with no
-    // listener leaves GetMicMuteGlobalStatus waiting 2 s); after this class it is disposed.
+    // ids of its own and, as in the program, listeners for its whole life; after this class it is
+    // disposed.
     public class CoreAudioFixture : IDisposable
     {
         public readonly string File = Path.GetTempFileName(), Tag = Guid.NewGuid().ToString("N");

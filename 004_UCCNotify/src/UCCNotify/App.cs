@@ -33,13 +33,21 @@ namespace UCCNotify
         /// <summary>
         /// ForEveryUser takes a machine-wide name, so a second user's session finds the first
         /// instance too; otherwise the name is per session. Returns null when another instance
-        /// holds it.
+        /// holds it, also when that is another user's and this one may not open it.
         /// </summary>
         private static Mutex AcquireSingleInstance(SingleInstanceModes mode)
         {
             string name = (mode == SingleInstanceModes.ForEveryUser ? @"Global\" : @"Local\") + "UCCNotify.SingleInstance";
             bool createdNew;
-            Mutex mutex = new Mutex(true, name, out createdNew);
+            Mutex mutex;
+            try
+            {
+                mutex = new Mutex(true, name, out createdNew);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return null;
+            }
             if (!createdNew)
             {
                 mutex.Dispose();

@@ -36,9 +36,9 @@ namespace QualaLio.UCCoreAudio
 
         private string _DefaultSpeakerDeviceID = string.Empty;
         /// <summary>
-        /// Starts signalled. SetGlobalMicMuteStatus resets it before raising the mic event and the
-        /// end callback sets it again, so GetMicMuteGlobalStatus waits until listeners have
-        /// finished before re-reading the devices.
+        /// Starts signalled. SetGlobalMicMuteStatus resets it only when it raises the mic event to a
+        /// listener, and the end callback sets it again, so GetMicMuteGlobalStatus waits until
+        /// listeners have finished before re-reading the devices.
         /// </summary>
         private AutoResetEvent _AutoResetEvent = new AutoResetEvent(true);
 
@@ -332,13 +332,17 @@ namespace QualaLio.UCCoreAudio
                 {
                     _GlobalMicMuteStatus = newValue;
 
-                    //Sync event methods invocation
-                    _AutoResetEvent.Reset();
-
                     //Since this application (Single instance application) can be opened faster than the eventHandler is registered, this event will be triggerred using the checked addEvent
-                    GlobalMuteMicChangeEvent?.BeginInvoke(this, 
-                                                            new GlobalMuteChangedEventArgs() { Mute = newValue, FireUIUpdate = shallFireUIUpdate }, 
-                                                            EndGlobalMuteMicChangeCallback, newValue);
+                    var handler = GlobalMuteMicChangeEvent;
+                    if (handler != null)
+                    {
+                        //Sync event methods invocation: only a handler's end callback sets the handle again
+                        _AutoResetEvent.Reset();
+
+                        handler.BeginInvoke(this, 
+                                            new GlobalMuteChangedEventArgs() { Mute = newValue, FireUIUpdate = shallFireUIUpdate }, 
+                                            EndGlobalMuteMicChangeCallback, newValue);
+                    }
                 }
                 else
                 {

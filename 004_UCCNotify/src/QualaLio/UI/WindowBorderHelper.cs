@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace QualaLio.UI
@@ -35,12 +36,18 @@ namespace QualaLio.UI
                 ShowInTaskbar = false,
                 ShowActivated = false,
                 IsHitTestVisible = false,
-                Left = bounds.Left,
-                Top = bounds.Top,
-                Width = bounds.Width,
-                Height = bounds.Height,
                 Content = new Border() { BorderBrush = Brushes.Red, BorderThickness = new Thickness(6) }
             };
+            // The screen's bounds are device pixels; the window is placed in device-independent
+            // units, so they are converted by the display's scale.
+            new WindowInteropHelper(Chrome).EnsureHandle();
+            Matrix fromDevice = PresentationSource.FromVisual(Chrome).CompositionTarget.TransformFromDevice;
+            Point topLeft = fromDevice.Transform(new Point(bounds.Left, bounds.Top));
+            Point bottomRight = fromDevice.Transform(new Point(bounds.Right, bounds.Bottom));
+            Chrome.Left = topLeft.X;
+            Chrome.Top = topLeft.Y;
+            Chrome.Width = bottomRight.X - topLeft.X;
+            Chrome.Height = bottomRight.Y - topLeft.Y;
             Chrome.Show();
         }
 
