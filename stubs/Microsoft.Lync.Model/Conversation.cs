@@ -1,7 +1,7 @@
 // Stand-in for the Lync client SDK (Microsoft.Lync.Model.Conversation): conversations, their
 // participants and modalities, held in memory. A state set here raises the event that goes with
 // it: set by a test playing the other side, on the caller's thread; set by Accept or a Begin call,
-// on a thread-pool thread after the call has returned.
+// on a thread-pool thread 150 ms (the client's round trip) after the call has returned.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,7 @@
 // Stand-in for the Lync client SDK (Microsoft.Lync.Model), which needs a running Lync client on
 // Windows. This file: the client, its state and contacts. Only the members UCCNotify calls, plus
 // setters and ConversationManager.AddConversation with which a test plays the client's side.
+// Accept and the Begin calls do their work 150 ms after they return, for the client's round trip.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -102,11 +103,13 @@ namespace Microsoft.Lync.Model
     /// <summary>
     /// Every Begin call here, and Accept, returns at once, as with the real client; this is its
     /// result. The work (the state change and its events) runs on a thread-pool thread, one
-    /// operation after another in the order they were started; then the result completes and the
-    /// callback runs on that thread.
+    /// operation after another in the order they were started, each after a pause of RoundTripMs
+    /// that stands for the client's round trip; then the result completes and the callback runs on
+    /// that thread.
     /// </summary>
     internal class OperationResult : IAsyncResult
     {
+        private const int RoundTripMs = 150;
         private static readonly object Gate = new object();
         private static Task last = Task.FromResult(0);
         private readonly ManualResetEvent waitHandle = new ManualResetEvent(false);
@@ -131,6 +134,7 @@ namespace Microsoft.Lync.Model
             {
                 last = last.ContinueWith(previous =>
                 {
+                    Thread.Sleep(RoundTripMs);
                     work();
                     result.waitHandle.Set();
                     callback?.Invoke(result);
