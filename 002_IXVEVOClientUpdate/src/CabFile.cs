@@ -340,6 +340,11 @@ namespace IXVEVO.Client.Update
                                 // inside the callback.
                                 _ExtractedFileDelegate(e);
                             }
+                            else if (!String.IsNullOrEmpty(_DestFolder))
+                            {
+                                // A zero-length file gets no write, so it is created here.
+                                e.Write(_DestFolder, new Byte[0], 0);
+                            }
 
                             e.Dispose();
 

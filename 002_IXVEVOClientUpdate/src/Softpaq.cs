@@ -124,9 +124,8 @@ namespace IXVEVO.Client.Update
                     IMAGE_DOS_HEADER dh = (IMAGE_DOS_HEADER)Marshal.PtrToStructure(gcdosHeader.AddrOfPinnedObject(), typeof(IMAGE_DOS_HEADER));
                     gcdosHeader.Free();
 
-                    // Returns early only when neither magic byte matches; a file with just one of
-                    // 'M' or 'Z' right still goes on to the NT header check.
-                    if (dh.e_magic[0] != 'M' && dh.e_magic[1] != 'Z')
+                    // Returns early unless both magic bytes read "MZ".
+                    if (dh.e_magic[0] != 'M' || dh.e_magic[1] != 'Z')
                     {
                         return ERROR_GETTING_CABOFFSET;
                     }
