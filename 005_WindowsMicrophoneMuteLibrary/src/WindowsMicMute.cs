@@ -97,7 +97,7 @@ namespace WindowsMicrophoneMuteLibrary
 
         public bool GetSytemAudioVolumeMuteStatus()
         {
-            return vistaMicMute.CheckInitialAudioMuteStatus();
+            return vistaMicMute != null && vistaMicMute.CheckInitialAudioMuteStatus();
         }
         
         protected virtual void OnGlobalMuteChangeEvent(MuteChangeEventArgs e)
@@ -153,8 +153,8 @@ namespace WindowsMicrophoneMuteLibrary
             bool isAudioMuted = false;
             isChanged = vistaMicMute.CheckGlobalMuteChanged(out isMicMuted);
             bool isAudioChanged = vistaMicMute.CheckGlobalSytemAudioMuteChanged(out isAudioMuted);
-            // The flag is read before the handlers run and cleared only after them. A device added
-            // while they run is reported on this tick.
+            // The flag is read before the handlers run and cleared before the added-device handlers
+            // run, so a device added while they run is reported on the next tick.
             bool isDeviceAdded = MicDeviceHolder.IsDeviceAdded;
 
             if (isChanged)
@@ -167,8 +167,8 @@ namespace WindowsMicrophoneMuteLibrary
             }
             if (isDeviceAdded)
             {
-                OnDeviceAddedEvent();
                 MicDeviceHolder.IsDeviceAdded = false;
+                OnDeviceAddedEvent();
             }
         }
 
@@ -177,7 +177,10 @@ namespace WindowsMicrophoneMuteLibrary
             bool isMuted = false;
             // Starting from false means a mix of muted and unmuted microphones is reported as
             // unmuted.
-            isMuted = vistaMicMute.CheckMicMuteUnmuteStatus(isMuted);
+            if (vistaMicMute != null)
+            {
+                isMuted = vistaMicMute.CheckMicMuteUnmuteStatus(isMuted);
+            }
             return isMuted;
         }
 

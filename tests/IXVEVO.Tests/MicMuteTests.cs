@@ -122,6 +122,15 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
+        public void WhenTheEndpointsCannotBeReadNothingReadsMuted()
+        {
+            Write("a broken endpoint line");
+            var mic = new WindowsMicMute();
+            Assert.False(mic.GetSytemAudioVolumeMuteStatus());
+            Assert.False(mic.CheckInitialMicMute());
+        }
+
+        [Fact]
         public void RestorePutsBackTheStoredStatesAndLeavesNewMicrophonesAlone()
         {
             Write(Mic("a", false), Mic("b", true), Speaker(false));
