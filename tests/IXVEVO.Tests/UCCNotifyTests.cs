@@ -1,13 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Lync.Model;
 using Microsoft.Lync.Model.Conversation;
 using Microsoft.Win32;
 using QualaLio.UCCoreAudio;
+using HidLibrary;
 using UCCNotify.UCCCore;
 using UCCNotify.UCCIO;
 using UCCNotify.UCCUtilities;
@@ -35,7 +41,26 @@ namespace IXVEVO.Tests
         }
     }
 
-    // 004's pieces that never reach UCCClientManager or a WPF type. The singletons, the HID list
+    // UCCClientManager's initialiser needs WPF, which does not load under Mono: the tests that reach
+    // it hand the program an instance made without its initialisers, all its flags false.
+    static class ClientManager
+    {
+        public static UCCClientManager Instance
+        {
+            get
+            {
+                FieldInfo lazy = typeof(UCCClientManager).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+                if (!((Lazy<UCCClientManager>)lazy.GetValue(null)).IsValueCreated)
+                {
+                    var manager = (UCCClientManager)FormatterServices.GetUninitializedObject(typeof(UCCClientManager));
+                    lazy.SetValue(null, new Lazy<UCCClientManager>(() => manager));
+                }
+                return UCCClientManager.Instance;
+            }
+        }
+    }
+
+    // 004's pieces that never reach a WPF type. The singletons, the HID list
     // file and HKLM are used by this class only, whose tests run one at a time.
     public class UCCNotifyTests
     {
@@ -52,6 +77,43 @@ namespace IXVEVO.Tests
                 Assert.Equal(actions[i], KeyListener.Instance.DetermineButtonType(new KeyEventArgs(Keys.F13 + i | Keys.Control | Keys.Alt)));
             foreach (Keys keys in new[] { Keys.F24, Keys.F22 | Keys.Alt, Keys.LWin | Keys.Alt, Keys.F14 | Keys.Alt, Keys.F21 | Keys.Shift, Keys.F21 | Keys.Control })
                 Assert.Equal(ButtonType.NONE, KeyListener.Instance.DetermineButtonType(new KeyEventArgs(keys)));
+        }
+
+        // With only the hub present, each press of the accept key (Ctrl+Alt+F20) sends "Start" to the
+        // hub's pipe once; the hook's key events are raised by calling the listener's handlers.
+        [Fact]
+        public async Task EveryAcceptPressReachesTheHub()
+        {
+            var received = new List<string>();
+            Task hub = Task.Run(() =>
+            {
+                using (var pipe = new NamedPipeServerStream("CollaborationKeyboardPipe", PipeDirection.InOut, 1))
+                    for (int i = 0; i < 2; i++)
+                    {
+                        pipe.WaitForConnection();
+                        var text = new byte[pipe.ReadByte() * 256 + pipe.ReadByte()];
+                        pipe.Read(text, 0, text.Length);
+                        lock (received) received.Add(Encoding.Unicode.GetString(text));
+                        pipe.Disconnect();
+                    }
+            });
+            UCCClientManager manager = ClientManager.Instance;
+            manager.IsUniteHub = true;
+            try
+            {
+                KeyListener keys = KeyListener.Instance;
+                keys.Initialize();
+                keys.SetClientManager(manager);
+                foreach (string handler in new[] { "KeyDown", "KeyUp", "KeyDown", "KeyUp" })
+                    typeof(KeyListener).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(keys, new object[] { null, new KeyEventArgs(Keys.F20 | Keys.Control | Keys.Alt) });
+                Assert.True(await Task.WhenAny(hub, Task.Delay(5000)) == hub, "the hub got " + received.Count + " of 2 presses");
+                Assert.Equal(new[] { "Start", "Start" }, received);
+            }
+            finally
+            {
+                manager.IsUniteHub = false;
+            }
         }
 
         [Fact]
@@ -87,7 +149,8 @@ namespace IXVEVO.Tests
         public void QueueTakesTheCallsDetailsAndAddsAtTheEndOrAtTheFront()
         {
             var queue = CallQueueManager.Instance;
-            Conversation twoParty = Call("bob", "tel:+100", true), noContact = Call("carl", "tel:+200", false), conference = Call("dana", null, true);
+            Conversation twoParty = Call("bob", "tel:+100", true), noContact = Call("carl", "tel:+200", false), conference = Call("dana", null, true),
+                conferenceNoContact = Call("gil", null, false);
             queue.AddConverstionToQueueManager(twoParty, UCCTypes.LYNC, "id-bob", "INCOMING");
             ConversationDetails last = queue.ConversationManagerList.Last();
             Assert.Same(twoParty, last.ConversationObject);
@@ -98,6 +161,10 @@ namespace IXVEVO.Tests
             ConversationDetails first = queue.ConversationManagerList[0];
             Assert.Same(conference, first.ConversationObject);
             Assert.Equal(new[] { "dana", "sip:dana@example.org" }, new[] { first.ParticipantName, first.ParticipantAddress });
+            queue.AddConverstionToQueueManager(conferenceNoContact, UCCTypes.LYNC, "id-gil", "INCOMING");
+            last = queue.ConversationManagerList.Last();
+            Assert.Same(conferenceNoContact, last.ConversationObject);
+            Assert.Equal(new[] { "gil", null }, new[] { last.ParticipantName, last.ParticipantAddress });
         }
 
         [Fact]
@@ -147,12 +214,12 @@ namespace IXVEVO.Tests
     }
 
     // CoreAudioHandler is one per process and polls the endpoints file for good: it gets endpoint
-    // ids of its own and, as in the program, listeners for its whole life; after this class it is
-    // disposed.
+    // ids of its own and, as in the program, listeners for its whole life, two on each mute event;
+    // after this class it is disposed.
     public class CoreAudioFixture : IDisposable
     {
         public readonly string File = Path.GetTempFileName(), Tag = Guid.NewGuid().ToString("N");
-        public readonly List<bool> Mic = new List<bool>(), Speaker = new List<bool>();
+        public readonly List<bool> Mic = new List<bool>(), Speaker = new List<bool>(), OtherMic = new List<bool>(), OtherSpeaker = new List<bool>();
         public readonly List<float> Volume = new List<float>();
 
         public CoreAudioFixture()
@@ -161,6 +228,8 @@ namespace IXVEVO.Tests
             Write();
             CoreAudioHandler.Instance.GlobalMuteMicChangeEvent += (s, e) => { lock (Mic) Mic.Add(e.Mute); };
             CoreAudioHandler.Instance.GlobalMuteSpeakerChangeEvent += (s, e) => { lock (Speaker) Speaker.Add(e); };
+            CoreAudioHandler.Instance.GlobalMuteMicChangeEvent += (s, e) => { lock (OtherMic) OtherMic.Add(e.Mute); };
+            CoreAudioHandler.Instance.GlobalMuteSpeakerChangeEvent += (s, e) => { lock (OtherSpeaker) OtherSpeaker.Add(e); };
             CoreAudioHandler.Instance.GlobalSpeakerVolumeChangeEvent += (s, e) => { lock (Volume) Volume.Add(e); };
         }
 
@@ -203,6 +272,8 @@ namespace IXVEVO.Tests
             Handler.GetSpeakerMuteGlobalStatus();
             lock (fixture.Mic) fixture.Mic.Clear();
             lock (fixture.Speaker) fixture.Speaker.Clear();
+            lock (fixture.OtherMic) fixture.OtherMic.Clear();
+            lock (fixture.OtherSpeaker) fixture.OtherSpeaker.Clear();
             lock (fixture.Volume) fixture.Volume.Clear();
         }
 
@@ -237,6 +308,7 @@ namespace IXVEVO.Tests
             Assert.False(Muted("mic1") || Muted("mic2"));
             Until(() => fixture.Mic.Count > 1);
             Assert.Equal(new[] { true, false }, Settled(fixture.Mic));
+            Assert.Equal(new[] { true, false }, Settled(fixture.OtherMic));
         }
 
         [Fact]
@@ -254,6 +326,7 @@ namespace IXVEVO.Tests
             Write("spk1|render|true");
             Until(() => Muted("spk2"));
             Assert.Equal(new[] { true }, Settled(fixture.Speaker));
+            Assert.Equal(new[] { true }, Settled(fixture.OtherSpeaker));
         }
 
         [Fact]
@@ -263,6 +336,50 @@ namespace IXVEVO.Tests
             Write("spk2|render|false|0.25", "spk1|render|false|0.75");
             Until(() => fixture.Volume.Count > 0);
             Assert.Equal(new[] { 0.75f }, Settled(fixture.Volume));
+        }
+
+        // The default speaker's volume reaches the lights through the program's own chain
+        // (CoreAudioHandler, FunctionKeyHandler, LEDHandler). In a call or on hold it shows for a
+        // second, then the call's pattern comes back; idle, LED_Default and the meeting light take
+        // over from it. Byte 2 of each report to the (non-keyboard) accessory is the pattern.
+        [Fact]
+        public void VolumeShowsOnTheLightsAndThenGivesWay()
+        {
+            string devices = Path.GetTempFileName();
+            File.WriteAllText(devices, "1008 0x0D66 dock");
+            Environment.SetEnvironmentVariable("HIDLIBRARY_DEVICES", devices);
+            Func<byte[]> patterns = () => File.ReadAllLines(devices + ".writes").Select(l => Convert.ToByte(l.Split(' ')[1].Split('-')[2], 16)).ToArray();
+            _ = ClientManager.Instance;
+            HidDevice dock = HidDevices.Enumerate(0x3F0, 0xD66).Single();
+            dock.OpenDevice();
+            AccessoryHandler.ActiveAccessories.Add(new Accessory(dock, 0x3F0, 0xD66, false));
+            try
+            {
+                LEDHandler leds = LEDHandler.Instance;
+                leds.LED_Default();
+                leds.OnCall();
+                int n = patterns().Length;
+                Write("spk1|render|false|0.3");
+                Until(() => patterns().Length == n + 2);
+                Assert.Equal(new byte[] { 7, 1 }, patterns().Skip(n));
+                leds.SystemVolumeControl = true;
+                leds.AcceptHold();
+                Assert.Equal(new byte[] { 7, 2 }, patterns().Skip(n + 2));
+                leds.EndCall();
+                n = patterns().Length;
+                Write("spk1|render|false|0.6");
+                Until(() => patterns().Length == n + 1);
+                leds.LED_Default();
+                leds.MeetingAvailable();
+                Assert.Equal(new byte[] { 7, 0, 6 }, patterns().Skip(n));
+            }
+            finally
+            {
+                AccessoryHandler.ActiveAccessories.Clear();
+                Environment.SetEnvironmentVariable("HIDLIBRARY_DEVICES", null);
+                File.Delete(devices);
+                File.Delete(devices + ".writes");
+            }
         }
 
         [Fact]

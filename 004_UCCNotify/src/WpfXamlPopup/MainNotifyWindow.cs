@@ -368,7 +368,7 @@ namespace WpfXamlPopup
                 ShareTimerClock.IsEnabled = false;
                 
                 // Only a call whose first conversation is "ACTIVE" gets the chosen screen shared.
-                if ((CallQueueManager.Instance.ConversationManagerList.FirstOrDefault().CallStatus == "ACTIVE"))
+                if ((CallQueueManager.Instance.ConversationManagerList.FirstOrDefault()?.CallStatus == "ACTIVE"))
                 {
                    
                     UCCClientManager.Instance.IsScreenSharing = true;
@@ -582,8 +582,9 @@ namespace WpfXamlPopup
             vLastInputInfo.cbSize = (uint)Marshal.SizeOf(vLastInputInfo);
             WindowHooks.GetLastInputInfo(ref vLastInputInfo);
             // Both values are milliseconds since boot. Example: TickCount 500000 and dwTime 380000
-            // give 120000 ms, i.e. 2 minutes idle.
-            return TimeSpan.FromMilliseconds(Environment.TickCount - (long)vLastInputInfo.dwTime);
+            // give 120000 ms, i.e. 2 minutes idle. Both wrap, TickCount into negative numbers after
+            // about 24.9 days, so they are subtracted as unsigned 32-bit values.
+            return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - vLastInputInfo.dwTime));
         }
 
         #region ForAnySupportingApp - UCC - Monitoring -Starting - Terminating - Utilities
@@ -932,7 +933,8 @@ namespace WpfXamlPopup
             catch (Exception ex)
             {
                 Global.LogException(ex);
-                return null;
+                // What was read before the failure is kept, so the caller's AddRange still works.
+                return installedPrograms;
             }
         }
 

@@ -25,8 +25,9 @@ namespace QualaLio.UCCoreAudio
         private MMDeviceEnumerator _DeviceEnumerator;
 
         /// <summary>
-        /// Guarded by _MicListLock when changed, but the public mute loops enumerate it without the
-        /// lock; an add or remove during those loops can throw.
+        /// A device that comes or goes replaces the list under _MicListLock (the speakers' under
+        /// _SpeakerListLock) rather than changing it, so the public mute loops, which enumerate it
+        /// without the lock, go over the list as it was when they started.
         /// </summary>
         private List<MultimediaDevice> _MicDevices = new List<MultimediaDevice>();
         private List<MultimediaDevice> _SpeakerDevices = new List<MultimediaDevice>();
@@ -339,6 +340,8 @@ namespace QualaLio.UCCoreAudio
                         //Sync event methods invocation: only a handler's end callback sets the handle again
                         _AutoResetEvent.Reset();
 
+                        //BeginInvoke takes a single target, so one delegate raises every handler in turn
+                        handler = new EventHandler<GlobalMuteChangedEventArgs>(handler.Invoke);
                         handler.BeginInvoke(this, 
                                             new GlobalMuteChangedEventArgs() { Mute = newValue, FireUIUpdate = shallFireUIUpdate }, 
                                             EndGlobalMuteMicChangeCallback, newValue);
@@ -383,7 +386,10 @@ namespace QualaLio.UCCoreAudio
                         }
                     }
 
-                    GlobalMuteSpeakerChangeEvent?.BeginInvoke(this, newMuteValue, EndGlobalMuteSpeakerChangeCallback, newMuteValue);
+                    //BeginInvoke takes a single target, so one delegate raises every handler in turn
+                    var handler = GlobalMuteSpeakerChangeEvent;
+                    if (handler != null)
+                        new EventHandler<bool>(handler.Invoke).BeginInvoke(this, newMuteValue, EndGlobalMuteSpeakerChangeCallback, newMuteValue);
                 }
             }
             Global.Log.TraceOut();
@@ -502,7 +508,7 @@ namespace QualaLio.UCCoreAudio
                         // not lost; added to the list last so others never see an uninitialised
                         // device.
                         HidDevice.InitDevice();                                                
-                        _MicDevices.Add(HidDevice);
+                        _MicDevices = new List<MultimediaDevice>(_MicDevices) { HidDevice };
 
                         Global.Log.Verbose("MicDevice Added - Friendly name = " + mmDevice.FriendlyName + ", ID = " + mmDevice.ID);
                     }
@@ -528,7 +534,7 @@ namespace QualaLio.UCCoreAudio
                         HidDevice.UpdateMuteStatus += Device_UpdateSpeakerMuteStatus;
                         HidDevice.UpdateMasterVolume += Device_UpdateMasterVolume;
                         HidDevice.InitDevice();
-                        _SpeakerDevices.Add(HidDevice);
+                        _SpeakerDevices = new List<MultimediaDevice>(_SpeakerDevices) { HidDevice };
 
                         Global.Log.Verbose("SpeakerDevice Added - Friendly name = " + mmDevice.FriendlyName + ", ID = " + mmDevice.ID);
                     }
@@ -561,8 +567,10 @@ namespace QualaLio.UCCoreAudio
             try
             {
                 Monitor.Enter(_MicListLock);
-                if (_MicDevices.RemoveAll(x => x.ID == deviceId) > 0)
+                var micDevices = new List<MultimediaDevice>(_MicDevices);
+                if (micDevices.RemoveAll(x => x.ID == deviceId) > 0)
                 {
+                    _MicDevices = micDevices;
                     Global.Log.Verbose("MicDevice Removed - Id = " + deviceId);
                 }
                 else
@@ -578,8 +586,10 @@ namespace QualaLio.UCCoreAudio
             try
             {
                 Monitor.Enter(_SpeakerListLock);
-                if (_SpeakerDevices.RemoveAll(x => x.ID == deviceId) > 0)
+                var speakerDevices = new List<MultimediaDevice>(_SpeakerDevices);
+                if (speakerDevices.RemoveAll(x => x.ID == deviceId) > 0)
                 {
+                    _SpeakerDevices = speakerDevices;
                     Global.Log.Verbose("SpeakerDevice Removed - Id = " + deviceId);
                 }
                 else

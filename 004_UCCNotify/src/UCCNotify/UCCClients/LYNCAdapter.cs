@@ -352,6 +352,12 @@ namespace UCCNotify.UCCClients
                             {
                                 sharingResource = sharingDialog.SelectedSharingListItem.Resource;
                             }
+                            else
+                            {
+                                // A screen picked in the redisplayed dialog is already set; a
+                                // refusal takes it back.
+                                sharingResource = null;
+                            }
                         }
                     }
                 }
@@ -741,6 +747,8 @@ namespace UCCNotify.UCCClients
         private void RegisterForMuteChanges(Conversation conversation)
         {
             Global.Log.TraceIn();
+            // Removed first, so a call connected again (retrieved from hold) keeps one subscription.
+            conversation.SelfParticipant.IsMutedChanged -= new EventHandler<MutedChangedEventArgs>(SelfParticipant_IsMutedChanged);
             conversation.SelfParticipant.IsMutedChanged += new EventHandler<MutedChangedEventArgs>(SelfParticipant_IsMutedChanged);
             Global.Log.TraceOut();
         }
@@ -1398,11 +1406,11 @@ namespace UCCNotify.UCCClients
                     LEDHandler.Instance.MuteVideo();
                 }
 
-                // Resume being available means video is paused. This test runs after the None
-                // test, so it decides the light when both apply.
+                // Resume being available means video is paused, which the light shows as muted,
+                // as the channel's availability handler does.
                 if (avModality != null && avModality.VideoChannel != null && (avModality.VideoChannel.CanInvoke(ChannelAction.Resume)))
                 {
-                    LEDHandler.Instance.UnmuteVideo(true);
+                    LEDHandler.Instance.MuteVideo();
                 }
 
                 ApplicationSharingModality appSharingModality = (ApplicationSharingModality)conversation.Modalities[ModalityTypes.ApplicationSharing];
@@ -1544,7 +1552,8 @@ namespace UCCNotify.UCCClients
                                 // extra EndCall light update is sent. A missing key or value
                                 // throws, and the exception is caught below, which skips the rest
                                 // of the cleanup.
-                                Object obj = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS").GetValue("BaseBoardProduct");
+                                using Microsoft.Win32.RegistryKey biosKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+                                Object obj = biosKey.GetValue("BaseBoardProduct");
                                 if (obj.ToString().Equals("81C3") || obj.ToString().Equals("8396"))
                                 {
                                     Is_SliceDevice = true;

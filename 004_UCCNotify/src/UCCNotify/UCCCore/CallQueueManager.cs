@@ -90,7 +90,8 @@ namespace UCCNotify.UCCCore
                         if(!string.IsNullOrEmpty(name))
                         {
                             ConDetails.ParticipantName = name;
-                            ConDetails.ParticipantAddress = ((Contact)conversationObject.Properties[ConversationProperty.RemotePartyContact]).Uri.ToString();
+                            // A conference may have no remote party contact; its address is then left null.
+                            ConDetails.ParticipantAddress = ((Contact)conversationObject.Properties[ConversationProperty.RemotePartyContact])?.Uri.ToString();
                         }
                     }
                 }

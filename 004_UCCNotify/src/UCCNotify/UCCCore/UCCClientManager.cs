@@ -675,7 +675,7 @@ namespace UCCNotify.UCCCore
 
             try
             {
-                var pipeClient = new NamedPipeClientStream(
+                using var pipeClient = new NamedPipeClientStream(
                     ".",
                     "CollaborationKeyboardPipe",
                     PipeDirection.InOut,

@@ -42,6 +42,9 @@ namespace UCCNotify.UCCFunctionKeys
                 // Index is the position of the current brightness in the supported level table, or
                 // -1 when the current value is not in the table.
                 int index = Array.IndexOf(CurrentBrightness, (byte)CurrentLevel);
+                // A step is a tenth of the table, at least one position: 10 in a 101-entry table
+                // (0..100), 1 in an 11-entry one.
+                int step = Math.Max(1, CurrentBrightness.Length / 10);
 
                 // The process brightens if and only if the current brightness is less
                 // than the maximum supported value
@@ -49,20 +52,20 @@ namespace UCCNotify.UCCFunctionKeys
                 {
                     // The step is in table positions, not in brightness units. With a 101-entry
                     // table (0..100), position 40 moves to 50.
-                    if (index > 90)
+                    if (index > CurrentBrightness.Length - 1 - step)
                     {
-                        // This sets the index to 100, which only exists in a table of at least 101
-                        // entries. Otherwise the read below throws and falls back to position 99.
-                        index = MAX_VOLUME;
+                        // Less than a step from the top goes to the last position.
+                        index = CurrentBrightness.Length - 1;
                     }
-                    else if (index < 10)
+                    else if (index < step)
                     {
-                        // From -1 (current level not in the table) this lands on position 9.
-                        index += 10;
+                        // From -1 (current level not in the table) this lands on position step - 1,
+                        // 9 in a 101-entry table.
+                        index += step;
                     }
                     else
                     {
-                        index += 10;
+                        index += step;
                     }
 
                     // The first time the index reaches 67 or more, it is pulled back by one and
@@ -81,9 +84,8 @@ namespace UCCNotify.UCCFunctionKeys
                     }
                     catch (Exception)
                     {
-                        // The fallback assumes a table of at least 100 entries. With a shorter
-                        // table this read throws as well, and the outer catch logs it without
-                        // changing the brightness.
+                        // The index stays inside the table, so this is not reached; the fallback
+                        // assumes a table of at least 100 entries.
                         index = 99;
                         NewLevel = CurrentBrightness[index];
                     }
@@ -114,20 +116,22 @@ namespace UCCNotify.UCCFunctionKeys
                 // skips both branches below and is read at position -1, which throws and is only
                 // logged, unless the flag adjustment first raises it to 0.
                 int index = Array.IndexOf(CurrentBrightness, (byte)CurrentLevel);
+                // The same step as the brighten path, a tenth of the table.
+                int step = Math.Max(1, CurrentBrightness.Length / 10);
 
                 if (index > 0)
                 {
                     if (index > 90)
                     {
-                        index -= 10;
+                        index -= step;
                     }
-                    else if (index < 10)
+                    else if (index < step)
                     {
                         index = 0;
                     }
                     else
                     {
-                        index -= 10;
+                        index -= step;
                     }
                 }
                 else if (index == 0)
@@ -266,7 +270,7 @@ namespace UCCNotify.UCCFunctionKeys
         /// <summary>
         /// Starting from the first window with the client's class, it walks the sibling windows in
         /// Z-order until one has a caption ending in " - Outlook". It returns zero if the walk
-        /// comes back to the start without a match.
+        /// reaches the end of the Z-order or comes back to the start without a match.
         /// </summary>
         public static IntPtr GetOutlookHandle()
         {
@@ -286,11 +290,10 @@ namespace UCCNotify.UCCFunctionKeys
                 if (GetWindowCaption(outlookHwnd).EndsWith(" - Outlook"))
                     return outlookHwnd;
 
-                // GetWindow returns zero at the end of the Z-order. The loop condition only
-                // compares against the start handle, so the walk goes on from a zero handle.
+                // GetWindow returns zero at the end of the Z-order, which ends the walk.
                 outlookHwnd = WindowHooks.GetWindow(outlookHwnd, GW_HWNDNEXT);
             }
-            while (outlookHwnd != hWnd);
+            while (outlookHwnd != hWnd && outlookHwnd != IntPtr.Zero);
 
             return IntPtr.Zero;
         }
@@ -400,6 +403,17 @@ namespace UCCNotify.UCCFunctionKeys
                         WindowHooks.keybd_event((byte)Keys.ControlKey, 0, 2, UIntPtr.Zero);
                         WindowHooks.keybd_event((byte)Keys.D3, 0, 2, UIntPtr.Zero);
                     }
+                }
+
+                // The input queues attached above are detached again once the keys are sent.
+                if (threadId != currentThreadId)
+                {
+                    WindowHooks.AttachThreadInput(threadId, currentThreadId, false);
+                }
+
+                if (currentThreadId != windowThreadProcessId)
+                {
+                    WindowHooks.AttachThreadInput(currentThreadId, windowThreadProcessId, false);
                 }
             }
             catch (Exception ex)

@@ -150,10 +150,9 @@ namespace UCCNotify.UCCIO
             {
                 winformsModifiers |= Keys.Shift;
             }
-            if ((wpfModifiers & ModifierKeys.Windows) == ModifierKeys.Windows)
-            {
-                winformsModifiers |= Keys.LWin;
-            }
+            // Forms keys have no modifier bit for the Windows key: Keys.LWin is a key code, which
+            // OR-ed in would make another key. DetermineButtonType reads a held Windows key from
+            // its latches instead.
             Key wpfKey;
             // When Alt is held, WPF reports Key.System and puts the real key in SystemKey.
             if (wpfKeyEventArgs.Key == Key.System) // using alt 
@@ -317,7 +316,7 @@ namespace UCCNotify.UCCIO
           if (CheckSystemBoardID)
           {
             CheckSystemBoardID = false;
-            RegistryKey systemKey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DESCRIPTION\\System\\BIOS");
+            using RegistryKey systemKey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DESCRIPTION\\System\\BIOS");
             //Per ED-361, SLICE has 2 BaseBoardProduct, the SKU which I have is 81C3, so it matches the SKU#, it will also has the same HWID.
             object baseBoardProduct = systemKey.GetValue("BaseBoardProduct");
             if (baseBoardProduct.ToString() == "81C3" || baseBoardProduct.ToString() == "8396")  //check if it's a slice device.
@@ -521,7 +520,8 @@ namespace UCCNotify.UCCIO
     /// <summary>
     /// Clears the latches that KeyDown set. Whether a shared action is released depends on its
     /// source: F13, F14 and F15 release CALENDAR, DECLINEKEY and ACCEPTKEY only when the notebook
-    /// is connected, and F19, F20 and F21 release them only when an accessory is active.
+    /// is connected, and F19, F20 and F21 release them only when an accessory is active; with the
+    /// hub present, both do.
     /// </summary>
     private void KeyUp(object sender, KeyEventArgs e)
         {
@@ -535,13 +535,13 @@ namespace UCCNotify.UCCIO
                     ButtonDownDictionary[ButtonType.LWIN] = false;
                     break;
                 case Keys.F13:
-                    if (UCCClientManager.Instance.IsElnoTroNotebookConnected)
+                    if (UCCClientManager.Instance.IsElnoTroNotebookConnected || UCCClientManager.Instance.IsUniteHub)
                     {
                         ButtonDownDictionary[ButtonType.CALENDAR] = false;
                     }
                     break;
                 case Keys.F14:
-                    if (UCCClientManager.Instance.IsElnoTroNotebookConnected)
+                    if (UCCClientManager.Instance.IsElnoTroNotebookConnected || UCCClientManager.Instance.IsUniteHub)
                     {
                         ButtonDownDictionary[ButtonType.DECLINEKEY] = false;
                     }
@@ -555,7 +555,7 @@ namespace UCCNotify.UCCIO
                     // F15 key-up also releases CONTROLPANEL, since that action comes from
                     // Ctrl+Alt+F15.
                     ButtonDownDictionary[ButtonType.CONTROLPANEL] = false;
-                    if (UCCClientManager.Instance.IsElnoTroNotebookConnected)
+                    if (UCCClientManager.Instance.IsElnoTroNotebookConnected || UCCClientManager.Instance.IsUniteHub)
                     {
                         ButtonDownDictionary[ButtonType.ACCEPTKEY] = false;
                     }
@@ -575,13 +575,13 @@ namespace UCCNotify.UCCIO
                     ButtonDownDictionary[ButtonType.CONTACTS] = false;
                     break;
                 case Keys.F19:
-                    if (AccessoryHandler.ActiveAccessories.Count > 0)
+                    if (AccessoryHandler.ActiveAccessories.Count > 0 || UCCClientManager.Instance.IsUniteHub)
                     {
                         ButtonDownDictionary[ButtonType.CALENDAR] = false;
                     }
                     break;
                 case Keys.F20:
-                    if (AccessoryHandler.ActiveAccessories.Count > 0)
+                    if (AccessoryHandler.ActiveAccessories.Count > 0 || UCCClientManager.Instance.IsUniteHub)
                     {
                         ButtonDownDictionary[ButtonType.ACCEPTKEY] = false;
                     }
@@ -590,7 +590,7 @@ namespace UCCNotify.UCCIO
                     ButtonDownDictionary[ButtonType.SEARCHCHARM] = false;
                     ButtonDownDictionary[ButtonType.DEVICECHARM] = false;
 
-                    if (AccessoryHandler.ActiveAccessories.Count > 0)
+                    if (AccessoryHandler.ActiveAccessories.Count > 0 || UCCClientManager.Instance.IsUniteHub)
                     {
                         ButtonDownDictionary[ButtonType.DECLINEKEY] = false;
                     }

@@ -187,19 +187,19 @@ namespace UCCNotify.UCCIO
         }
 
         /// <summary>
-        /// Shows the level for one repaint; the indicator is then set to Default so a following
-        /// LED_Default call may skip its write.
+        /// Shows the level; the indicator is then Volume, so only the same level again skips its
+        /// write and a following LED_Default call writes the idle lights.
         /// </summary>
         public void UpdateVolume(int volume)
         {
             Global.Log.TraceIn("LED_State:" + LED_StateIndicator.ToString());
-            if (LED_StateIndicator != (int) LEDState.Volume)
+            if (LED_StateIndicator != (int) LEDState.Volume || VolumeControl != volume)
             {
                 SystemVolumeControl = true;
                 VolumeControl = volume;
 				LEDHandler.Instance.UpdateLEDStatus();
             }
-            LED_StateIndicator = (int) LEDState.Default;
+            LED_StateIndicator = (int) LEDState.Volume;
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace UCCNotify.UCCIO
                 // WriteDataOutput sends that second pattern.
                 if (MicrophoneMuteState == true && SystemVolumeControl == true)
                 {
-                    Task.Run(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         OutData[2] = (int)LEDState.Volume;
                         OutData[3] = MicrophoneMuteState ? (byte)0x03 : (byte)0x02;
@@ -599,7 +599,7 @@ namespace UCCNotify.UCCIO
                 }
                 else if (MicrophoneMuteState == false && SystemVolumeControl == true)
                 {
-                    Task.Run(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         OutData[2] = (int)LEDState.Volume;
                         OutData[3] = MicrophoneMuteState ? (byte)0x03 : (byte)0x02;
@@ -646,7 +646,7 @@ namespace UCCNotify.UCCIO
 
                 if (MicrophoneMuteState == true && SystemVolumeControl == true)
                 {
-                    Task.Run(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         OutData[2] = (int)LEDState.Volume;
                         OutData[3] = MicrophoneMuteState ? (byte)0x03 : (byte)0x02;
@@ -665,7 +665,7 @@ namespace UCCNotify.UCCIO
                 }
                 else if (MicrophoneMuteState == false && SystemVolumeControl == true)
                 {
-                    Task.Run(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         OutData[2] = (int)LEDState.Volume;
                         OutData[3] = MicrophoneMuteState ? (byte)0x03 : (byte)0x02;

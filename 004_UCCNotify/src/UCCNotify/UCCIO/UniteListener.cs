@@ -21,7 +21,7 @@ namespace UCCNotify.UCCIO
             {
                 // The 64-bit registry view is forced, so a 32-bit process reads the same key as
                 // 64-bit writers.
-                RegistryKey Key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(UNITE_MEETINGINFO_REGKEY);
+                using RegistryKey Key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(UNITE_MEETINGINFO_REGKEY);
                 if (Key == null)
                 {
                     Global.Log.Verbose("Could not open registry key.");
@@ -47,7 +47,7 @@ namespace UCCNotify.UCCIO
         /// </summary>
         public UniteListener()
         {
-            RegistryKey Key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(UNITE_MEETINGINFO_REGKEY);
+            using RegistryKey Key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).OpenSubKey(UNITE_MEETINGINFO_REGKEY);
             if (Key == null)
             {
                 Global.Log.Verbose("Unite Registry Key does not exist.");

@@ -57,7 +57,7 @@ namespace UCCNotify.UCCUtilities
             {
                 try
                 {
-                    RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(POLICY_REGKEY);
+                    using RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(POLICY_REGKEY);
                     if (policyKey == null)
                     {
                         Global.Log.Verbose("Could not open registry key.  Returning false");
@@ -82,13 +82,13 @@ namespace UCCNotify.UCCUtilities
                 }
             }
 
-            // CreateSubKey makes the policy key if it does not exist; errors are logged and the
-            // value is silently not saved.
+            // CreateSubKey makes the policy key if it does not exist, in the 32-bit view that the
+            // getter reads; errors are logged and the value is silently not saved.
             set
             {
                 try
                 {
-                    RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(POLICY_REGKEY);
+                    using RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(POLICY_REGKEY);
                     if (policyKey == null)
                     {
                         Global.Log.Verbose("Could not open registry key. Will not be able to save.");
@@ -115,7 +115,7 @@ namespace UCCNotify.UCCUtilities
             {
                 try
                 {
-                    RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(POLICY_REGKEY);
+                    using RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(POLICY_REGKEY);
                     if (policyKey == null)
                     {
                         Global.Log.Verbose("Could not open registry key.  Returning false");
@@ -144,7 +144,7 @@ namespace UCCNotify.UCCUtilities
             {
                 try
                 {
-                    RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(POLICY_REGKEY);
+                    using RegistryKey policyKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(POLICY_REGKEY);
                     if (policyKey == null)
                     {
                         Global.Log.Verbose("Could not open registry key. Will not be able to save.");
@@ -291,7 +291,7 @@ namespace UCCNotify.UCCUtilities
 
                             // With UseShellExecute false, the "runas" verb does not raise
                             // elevation, so pnputil runs with the current process's rights.
-                            Process process = new Process()
+                            using Process process = new Process()
                             {
                                 StartInfo = new ProcessStartInfo()
                                 {
@@ -303,7 +303,8 @@ namespace UCCNotify.UCCUtilities
                                     Arguments = "/delete-driver \"" + InfName.Replace("\"", string.Empty) + "\" /uninstall /force "
                                 }
                             };
-                            // Fire and forget: the exit code and output are never read.
+                            // Fire and forget: the exit code and output are never read; disposing
+                            // the object only releases its handle.
                             process.Start();
                         }
                     }
@@ -749,8 +750,7 @@ namespace UCCNotify.UCCUtilities
                 // An empty path from ProcessExecutablePath makes ExtractAssociatedIcon throw, and
                 // the method then returns null.
                 var iconPath = ProcessExecutablePath(Process.GetProcessById(processId));
-                var icon = Icon.ExtractAssociatedIcon(iconPath);
-
+                using (var icon = Icon.ExtractAssociatedIcon(iconPath))
                 using (var appIcon = icon.ToBitmap())
                 {
                     // The stream is left open on purpose: BitmapFrame.Create keeps reading from it
