@@ -60,8 +60,8 @@ namespace IXVEVO.Tests
         }
     }
 
-    // 004's pieces that never reach a WPF type. The singletons, the HID list
-    // file and HKLM are used by this class only, whose tests run one at a time.
+    // 004's pieces that never reach a WPF type. The singletons, the HID list file and HKLM are
+    // process-wide, so every test runs one at a time (xunit.runner.json).
     public class UCCNotifyTests
     {
         const string Accessories = @"SOFTWARE\HP\HP Collaboration Keyboard\Accessories";
