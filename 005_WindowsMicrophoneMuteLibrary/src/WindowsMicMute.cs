@@ -4,9 +4,11 @@ namespace WindowsMicrophoneMuteLibrary
 
     using Timers = System.Timers;
 
-    public class WindowsMicMute
+    public class WindowsMicMute : IDisposable
     {
         private CoreAudioMicMute vistaMicMute;
+
+        private Timers.Timer timer;
 
         public event EventHandler<MuteChangeEventArgs> GlobalMuteChangeEvent;
 
@@ -142,9 +144,20 @@ namespace WindowsMicrophoneMuteLibrary
             // 200 ms gives five checks a second. System.Timers raises Elapsed on thread-pool
             // threads, so handlers do not run on the UI thread, and ticks can overlap when a check
             // takes longer than 200 ms.
-            Timers.Timer timer = new Timers.Timer(200);
+            timer = new Timers.Timer(200);
             timer.Elapsed += OnTimedEvent;
             timer.Enabled = true;
+        }
+
+        /// <summary>
+        /// Stops the checks that the timer runs.
+        /// </summary>
+        public void Dispose()
+        {
+            if (timer != null)
+            {
+                timer.Dispose();
+            }
         }
 
         private void OnTimedEvent(object sender, Timers.ElapsedEventArgs e)

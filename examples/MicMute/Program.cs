@@ -27,7 +27,7 @@ namespace MicMute
             Environment.SetEnvironmentVariable("COREAUDIO_ENDPOINTS", file);
             Console.WriteLine("endpoints: " + file);
 
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             mic.GlobalMuteChangeEvent += (s, e) => Console.WriteLine("microphones muted: " + e.MuteStatus);
             mic.GlobalAudioMuteChangeEvent += (s, e) => Console.WriteLine("speaker muted: " + e.AudioMuteStatus);
             mic.DeviceAddedEvent += (s, e) => Console.WriteLine("device added");

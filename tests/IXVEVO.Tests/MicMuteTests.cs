@@ -67,7 +67,7 @@ namespace IXVEVO.Tests
         public void ConstructorLeavesEveryDeviceAsItWasAndKeepsTheSnapshot()
         {
             Write(Mic("a", false), Mic("b", true), Speaker(true));
-            new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             Assert.False(Muted("a"));
             Assert.True(Muted("b"));
             Assert.True(Muted("spk"));
@@ -78,7 +78,7 @@ namespace IXVEVO.Tests
         public void MuteMicAndUnMuteMicSetEveryActiveMicrophoneAndRaiseTheEvent()
         {
             Write(Mic("a", false), Mic("b", false), Mic("off", false, "disabled"), Speaker(false));
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             var events = new List<bool>();
             mic.GlobalMuteChangeEvent += (s, e) => { lock (events) events.Add(e.MuteStatus); };
             mic.MuteMic();
@@ -94,7 +94,8 @@ namespace IXVEVO.Tests
         {
             Write(Mic("a", false), Mic("b", false), Speaker(false));
             var events = new List<bool>();
-            new WindowsMicMute().GlobalMuteChangeEvent += (s, e) => { lock (events) events.Add(e.MuteStatus); };
+            using var mic = new WindowsMicMute();
+            mic.GlobalMuteChangeEvent += (s, e) => { lock (events) events.Add(e.MuteStatus); };
             Write(Mic("a", true), Mic("b", true), Speaker(false));
             Assert.True(First(events));
         }
@@ -104,7 +105,8 @@ namespace IXVEVO.Tests
         {
             Write(Mic("a", false), Speaker(false));
             var events = new List<bool>();
-            new WindowsMicMute().GlobalAudioMuteChangeEvent += (s, e) => { lock (events) events.Add(e.AudioMuteStatus); };
+            using var mic = new WindowsMicMute();
+            mic.GlobalAudioMuteChangeEvent += (s, e) => { lock (events) events.Add(e.AudioMuteStatus); };
             Write(Mic("a", false), Speaker(true));
             Assert.True(First(events));
         }
@@ -113,7 +115,7 @@ namespace IXVEVO.Tests
         public void InitialMuteIsTrueOnlyWhenEveryMicrophoneIsMuted()
         {
             Write(Mic("a", true), Mic("b", true), Speaker(true));
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             Assert.True(mic.CheckInitialMicMute());
             Assert.True(mic.GetSytemAudioVolumeMuteStatus());
             Write(Mic("a", true), Mic("b", false), Speaker(false));
@@ -125,7 +127,7 @@ namespace IXVEVO.Tests
         public void WhenTheEndpointsCannotBeReadNothingReadsMuted()
         {
             Write("a broken endpoint line");
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             Assert.False(mic.GetSytemAudioVolumeMuteStatus());
             Assert.False(mic.CheckInitialMicMute());
         }
@@ -134,7 +136,7 @@ namespace IXVEVO.Tests
         public void RestorePutsBackTheStoredStatesAndLeavesNewMicrophonesAlone()
         {
             Write(Mic("a", false), Mic("b", true), Speaker(false));
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             mic.StoreMicDeviceInfo();
             mic.StoreAudioDeviceInfo();
             Write(Mic("a", true), Mic("b", false), Mic("new", true), Speaker(true));
@@ -151,7 +153,7 @@ namespace IXVEVO.Tests
         {
             MicDeviceHolder.IsDeviceAdded = false;
             Write(Mic("a", false), Mic("usb", true, "unplugged"), Speaker(false));
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             var events = new List<EventArgs>();
             mic.DeviceAddedEvent += (s, e) => { lock (events) events.Add(e); };
             new MicDeviceUSBListener();
@@ -165,7 +167,7 @@ namespace IXVEVO.Tests
         public void WithoutASpeakerTheMicrophonePollStillReports()
         {
             Write(Mic("a", false));
-            var mic = new WindowsMicMute();
+            using var mic = new WindowsMicMute();
             var events = new List<bool>();
             mic.GlobalMuteChangeEvent += (s, e) => { lock (events) events.Add(e.MuteStatus); };
             Assert.False(mic.GetSytemAudioVolumeMuteStatus());
