@@ -263,9 +263,12 @@ namespace UCCNotify.UCCUtilities
                 ManagementScope scope = new ManagementScope(string.Format("\\\\{0}\\root\\CIMV2", Computer), null);
                 scope.Connect();
                 ObjectQuery objectQuery = new ObjectQuery("SELECT * FROM Win32_PnPSignedDriver");
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery);
-                foreach (ManagementObject item in searcher.Get())
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery);
+                using ManagementObjectCollection drivers = searcher.Get();
+                foreach (ManagementObject item in drivers)
                 {
+                    // Each driver entry is released at the end of its pass.
+                    using ManagementObject driver = item;
                     object oDeviceID = item["DeviceID"];
                     object oInfName = item["InfName"];
                     // Convert.ToString turns a null WMI property into an empty string, so Contains
@@ -432,6 +435,8 @@ namespace UCCNotify.UCCUtilities
                 {
                     regKeyAccessories = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\HP\HP Collaboration Keyboard\Accessories");
                 }
+                // Closes whichever key was opened, also when the reading below throws.
+                using RegistryKey accessoriesKey = regKeyAccessories;
 
                 if (regKeyAccessories != null)
                 {
