@@ -341,10 +341,9 @@ namespace QualaLio.UCCoreAudio
                         _AutoResetEvent.Reset();
 
                         //BeginInvoke takes a single target, so one delegate raises every handler in turn
-                        handler = new EventHandler<GlobalMuteChangedEventArgs>(handler.Invoke);
-                        handler.BeginInvoke(this, 
-                                            new GlobalMuteChangedEventArgs() { Mute = newValue, FireUIUpdate = shallFireUIUpdate }, 
-                                            EndGlobalMuteMicChangeCallback, newValue);
+                        new EventHandler<GlobalMuteChangedEventArgs>(handler.Invoke).BeginInvoke(this, 
+                                                            new GlobalMuteChangedEventArgs() { Mute = newValue, FireUIUpdate = shallFireUIUpdate }, 
+                                                            EndGlobalMuteMicChangeCallback, newValue);
                     }
                 }
                 else
