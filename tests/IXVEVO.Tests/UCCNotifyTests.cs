@@ -60,7 +60,7 @@ namespace IXVEVO.Tests
         }
     }
 
-    // 004's pieces that never reach a WPF type. The singletons, the HID list file and HKLM are
+    // UCCNotify's pieces that never reach a WPF type. The singletons, the HID list file and HKLM are
     // process-wide, so every test runs one at a time (xunit.runner.json).
     public class UCCNotifyTests
     {
