@@ -245,11 +245,9 @@ namespace IXVEVO.Client.Update
                 _DestFolder = null;
                 _ExtractedFileDelegate = delegateExtractedFile;
 
-                var b = CabFile.FDICopy(HFDI, String.Empty, String.Empty, 0,
+                return CabFile.FDICopy(HFDI, String.Empty, String.Empty, 0,
                         Marshal.GetFunctionPointerForDelegate(_FnExtractNotify),
-                        IntPtr.Zero, IntPtr.Zero);
-
-                return b != 0;
+                        IntPtr.Zero, IntPtr.Zero) != 0;
             }
 
             public bool ExtractFiles(String destFolder)
@@ -257,11 +255,9 @@ namespace IXVEVO.Client.Update
                 _DestFolder = destFolder;
                 _ExtractedFileDelegate = null;
 
-                var b = CabFile.FDICopy(HFDI, String.Empty, String.Empty, 0,
+                return CabFile.FDICopy(HFDI, String.Empty, String.Empty, 0,
                         Marshal.GetFunctionPointerForDelegate(_FnExtractNotify),
-                        IntPtr.Zero, IntPtr.Zero);
-
-                return b != 0;
+                        IntPtr.Zero, IntPtr.Zero) != 0;
             }
 
             private IntPtr FnAlloc(int cb)
@@ -278,22 +274,21 @@ namespace IXVEVO.Client.Update
             {
                 // The file name is ignored and every open returns a new handle over the same
                 // CabStream, which is why FDICopy can pass empty names.
-                var sh = new StreamHandle(_CabFile.CabStream, _CabFile.CabStreamOffset);
-                return sh.Handle;
+                return new StreamHandle(_CabFile.CabStream, _CabFile.CabStreamOffset).Handle;
             }
 
             private int FnRead(IntPtr hf, Byte[] pv, int cb)
             {
                 // hf round-trips the IntPtr made from a GCHandle in HandleBase.
-                var h2 = (GCHandle)hf;
-                return (h2.Target as StreamHandle).Read(pv, cb);
+                var handle = (GCHandle)hf;
+                return (handle.Target as StreamHandle).Read(pv, cb);
             }
 
             private int FnWrite(IntPtr hf, Byte[] pv, int cb)
             {
-                var h2 = (GCHandle)hf;
+                var handle = (GCHandle)hf;
                 // Here hf is the Entry handle returned for COPY_FILE, not a StreamHandle.
-                var e = h2.Target as Entry;
+                var e = handle.Target as Entry;
                 if (!String.IsNullOrEmpty(_DestFolder))
                 {
                     return e.Write(_DestFolder, pv, cb);
@@ -311,8 +306,8 @@ namespace IXVEVO.Client.Update
 
             private int FnSeek(IntPtr hf, int dist, SeekOrigin seektype)
             {
-                var h2 = (GCHandle)hf;
-                return (int)(h2.Target as StreamHandle).Seek(dist, seektype);
+                var handle = (GCHandle)hf;
+                return (int)(handle.Target as StreamHandle).Seek(dist, seektype);
             }
 
             private IntPtr FnNotifyExtract(FDINOTIFICATIONTYPE fdint, FDINOTIFICATION fdin)
@@ -323,14 +318,13 @@ namespace IXVEVO.Client.Update
                         {
                             // Returning a non-zero handle tells FDI to extract this file; the zero
                             // returned for other notifications lets it go on.
-                            var e = new Entry(fdin, (_ExtractedFileDelegate != null));
-                            return e.Handle;
+                            return new Entry(fdin, (_ExtractedFileDelegate != null)).Handle;
                         }
 
                     case FDINOTIFICATIONTYPE.CLOSE_FILE_INFO:
                         {
-                            var h2 = (GCHandle)fdin.hf;
-                            var e = (h2.Target as Entry);
+                            var handle = (GCHandle)fdin.hf;
+                            var e = (handle.Target as Entry);
 
                             if (_ExtractedFileDelegate != null)
                             {
@@ -474,14 +468,14 @@ namespace IXVEVO.Client.Update
             }
 
             /// <summary>
-            /// Returns bits startByte..endByte inclusive, shifted down to bit 0. Example: date
+            /// Returns bits startBit..endBit inclusive, shifted down to bit 0. Example: date
             /// 23247 gives year bits 45, month bits 6 and day bits 15.
             /// </summary>
-            private int GetMask(int value, byte startByte, byte endByte)
+            private int GetMask(int value, byte startBit, byte endBit)
             {
                 var v = 0;
                 var j = 1;
-                for (var b = startByte; b <= endByte; b++)
+                for (var b = startBit; b <= endBit; b++)
                 {
                     if ((value & (1 << b)) != 0)
                     {
