@@ -20,9 +20,9 @@ namespace IXVEVO.Collaboration {
         /// level is above verbose shows only the message.
         /// </summary>
         public static void LogException(Exception ex) {
-            Log.Error("Exception: {0}", ex.Message.ToString().Trim());
-            Log.Verbose("Source: {0}", ex.Source.ToString().Trim());
-            Log.Verbose("Stack Trace: {0}", ex.StackTrace.ToString().Trim());
+            Log.Error("Exception: {0}", ex.Message.Trim());
+            Log.Verbose("Source: {0}", ex.Source.Trim());
+            Log.Verbose("Stack Trace: {0}", ex.StackTrace.Trim());
 
             // Built from the exception with file info, so frame 0 is the frame where it was
             // thrown, not this method.
