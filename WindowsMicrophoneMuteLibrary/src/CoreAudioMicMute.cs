@@ -37,15 +37,15 @@ namespace WindowsMicrophoneMuteLibrary
         /// </summary>
         public void AddDevices(bool isAudioNeeded,bool isMicNeeded)
         {
-            MMDeviceEnumerator audioDevices = new MMDeviceEnumerator();
+            MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
 
-            MMDeviceCollection audioCaptureDevices = audioDevices.EnumerateAudioEndPoints(EDataFlow.eCapture, EDeviceState.DEVICE_STATE_ACTIVE);
+            MMDeviceCollection audioCaptureDevices = deviceEnumerator.EnumerateAudioEndPoints(EDataFlow.eCapture, EDeviceState.DEVICE_STATE_ACTIVE);
 
             if (isAudioNeeded)
             {
                 // This is re-read on every call so that a change of the default output device is
                 // followed.
-                AudioDevice = audioDevices.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
+                AudioDevice = deviceEnumerator.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
             }
 
             if (isMicNeeded)
@@ -57,8 +57,7 @@ namespace WindowsMicrophoneMuteLibrary
                 for (int i = 0; i < audioCaptureDevices.Count; i++)
                 {
 
-                    var device = audioCaptureDevices[i];
-                    MicDevices.Add(device);
+                    MicDevices.Add(audioCaptureDevices[i]);
                 }
 
                 if (MicDevices == null)
@@ -130,21 +129,21 @@ namespace WindowsMicrophoneMuteLibrary
             // back.
             if (MicDevices != null && MicDevices.Count > 0)
             {
-                var devices = new bool[MicDevices.Count];
+                var muteStates = new bool[MicDevices.Count];
                 for (int i = 0; i <= MicDevices.Count - 1; i++)
                 {
-                    devices[i] = MicDevices[i].AudioEndpointVolume.Mute;
+                    muteStates[i] = MicDevices[i].AudioEndpointVolume.Mute;
                     MicDevices[i].ClearReference();
                 }
 
-                if (MicDevices.Count == devices.Count(c => c == false))
+                if (MicDevices.Count == muteStates.Count(c => c == false))
                 {
                     //no device mute
                     presentGlobalMuteStatus = false;
                 }
                 else
                 {
-                    if (MicDevices.Count == devices.Count(c => c == true))
+                    if (MicDevices.Count == muteStates.Count(c => c == true))
                     {
                         presentGlobalMuteStatus = true;
                     }
@@ -238,16 +237,16 @@ namespace WindowsMicrophoneMuteLibrary
                 MicDeviceHolder.MicDeviceInfo = new Dictionary<string, bool>();
                 if (MicDevices != null && MicDevices.Count > 0)
                 {
-                    var devices = new bool[MicDevices.Count];
+                    var muteStates = new bool[MicDevices.Count];
                     for (int i = 0; i <= MicDevices.Count - 1; i++)
                     {
-                        devices[i] = MicDevices[i].AudioEndpointVolume.Mute;
+                        muteStates[i] = MicDevices[i].AudioEndpointVolume.Mute;
 
                         // Entries are keyed by device ID, and empty IDs are skipped. A repeated ID
                         // would make Add throw, and the catch then stops the rest of the snapshot.
                         if (!string.IsNullOrEmpty(MicDevices[i].ID.ToString()))
                         {
-                            MicDeviceHolder.MicDeviceInfo.Add(MicDevices[i].ID.ToString(), devices[i]);
+                            MicDeviceHolder.MicDeviceInfo.Add(MicDevices[i].ID.ToString(), muteStates[i]);
                         }
                     }
 
@@ -261,8 +260,8 @@ namespace WindowsMicrophoneMuteLibrary
 
         public void StoreAudioDeviceInfo()
         {
-            MMDeviceEnumerator audioDevices = new MMDeviceEnumerator();
-            AudioDevice = audioDevices.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
+            MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
+            AudioDevice = deviceEnumerator.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
 
             if (AudioDevice!=null)
             {
@@ -274,8 +273,8 @@ namespace WindowsMicrophoneMuteLibrary
 
         public void RestoreAudioDeviceInfo()
         {
-            MMDeviceEnumerator audioDevices = new MMDeviceEnumerator();
-            AudioDevice = audioDevices.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
+            MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
+            AudioDevice = deviceEnumerator.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
             if (AudioDevice != null)
             {
                 AudioDevice.AudioEndpointVolume.Mute = AudioDeviceHolder.DefaultAudioMuteStatus;
@@ -293,13 +292,13 @@ namespace WindowsMicrophoneMuteLibrary
             {
                 if (MicDevices != null && MicDevices.Count > 0)
                 {
-                    var devices = new bool[MicDevices.Count];
+                    var muteStates = new bool[MicDevices.Count];
                     for (int i = 0; i <= MicDevices.Count - 1; i++)
                     {
-                        devices[i] = MicDevices[i].AudioEndpointVolume.Mute;
+                        muteStates[i] = MicDevices[i].AudioEndpointVolume.Mute;
                         if (deviceID == MicDevices[i].ID)
                         {
-                            return devices[i];
+                            return muteStates[i];
                         }
                     }
                 }
