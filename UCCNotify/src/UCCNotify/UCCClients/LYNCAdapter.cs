@@ -1361,7 +1361,7 @@ namespace UCCNotify.UCCClients
                 {
                     LEDFunctionalitiesForHoldCall(conversation, avModality);
                     PresentCallStatus = CallStatus.NONE;
-                    object lyncConversation = (object)conversation;
+                    object lyncConversation = conversation;
                     if (null != lyncConversation)
                         UCCCore.CallQueueManager.Instance.UpdateHoldCallStatus(lyncConversation);
                 }
@@ -1553,8 +1553,8 @@ namespace UCCNotify.UCCClients
                                 // throws, and the exception is caught below, which skips the rest
                                 // of the cleanup.
                                 using Microsoft.Win32.RegistryKey biosKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
-                                Object obj = biosKey.GetValue("BaseBoardProduct");
-                                if (obj.ToString().Equals("81C3") || obj.ToString().Equals("8396"))
+                                Object baseBoardProduct = biosKey.GetValue("BaseBoardProduct");
+                                if (baseBoardProduct.ToString().Equals("81C3") || baseBoardProduct.ToString().Equals("8396"))
                                 {
                                     Is_SliceDevice = true;
                                 }
@@ -1638,11 +1638,11 @@ namespace UCCNotify.UCCClients
         /// With a Conversation, stops sharing only when we are the sharer. With any other object,
         /// including null, it falls back to looking for a conversation that is currently sharing.
         /// </summary>
-        public void StopSharing(object stopSharing)
+        public void StopSharing(object conversationItem)
         {
             try
             {
-                Conversation conversation = stopSharing as Conversation;
+                Conversation conversation = conversationItem as Conversation;
                 if (conversation != null)
                 {
                     ApplicationSharingModality appSharingModality = (ApplicationSharingModality)conversation.Modalities[ModalityTypes.ApplicationSharing];
@@ -1675,13 +1675,13 @@ namespace UCCNotify.UCCClients
         /// picked by the index from MainNotifyWindow, not by the loop index. That index must be
         /// valid within ShareableResources, or the exception is caught below.
         /// </summary>
-        public void StartSharing(object startSharing)
+        public void StartSharing(object conversationItem)
         {
             try
             {
-                if (startSharing != null)
+                if (conversationItem != null)
                 {
-                    ApplicationSharingModality appSharingModality = (ApplicationSharingModality)(startSharing as Conversation).Modalities[ModalityTypes.ApplicationSharing];
+                    ApplicationSharingModality appSharingModality = (ApplicationSharingModality)(conversationItem as Conversation).Modalities[ModalityTypes.ApplicationSharing];
                     if (appSharingModality.ShareableResources.Count > 0)
                     {
                         for (int shareablecount = 0; shareablecount < appSharingModality.ShareableResources.Count; shareablecount++)
@@ -2094,12 +2094,12 @@ namespace UCCNotify.UCCClients
         /// such as Notified, maps to "INCOMING". Something that is not a Conversation, or has no AV
         /// modality, maps to an empty string.
         /// </summary>
-        public string CheckCallStatus(object callStatus)
+        public string CheckCallStatus(object conversationItem)
         {
-            Conversation conversationRetrieve = callStatus as Conversation;
-            if (conversationRetrieve != null)
+            Conversation conversation = conversationItem as Conversation;
+            if (conversation != null)
             {
-                AVModality avModality = conversationRetrieve.Modalities[ModalityTypes.AudioVideo] as AVModality;
+                AVModality avModality = conversation.Modalities[ModalityTypes.AudioVideo] as AVModality;
 
                 if (avModality != null)
                 {
@@ -2235,8 +2235,7 @@ namespace UCCNotify.UCCClients
                             conversationDetail.ParticipantName = (conversation.Participants[1].Contact.GetContactInformation(ContactInformationType.DisplayName)).ToString();
                             conversationDetail.ParticipantAddress = (conversation.Properties[ConversationProperty.From] as Contact).Uri.ToString();
                         }
-                        string tempStr = conversationDetail.CallStatus;
-                        switch (tempStr)
+                        switch (conversationDetail.CallStatus)
                         {
                             case "ACTIVE":
                                 PresentCallStatus = CallStatus.NONE;
