@@ -395,10 +395,9 @@ namespace WpfXamlPopup
                         // Example: "\\.\DISPLAY2" has "DISPLAY" at index 4, so parsing starts at
                         // 11 and returns 2. Returns 0 when no screen has that index or parsing
                         // fails.
-                        var j = scr.DeviceName.IndexOf("DISPLAY")+7;
-                        var k = scr.DeviceName.Substring(j);
-                        var monitor = int.Parse(k);
-                        return monitor;
+                        var numberStart = scr.DeviceName.IndexOf("DISPLAY")+7;
+                        var displayNumber = scr.DeviceName.Substring(numberStart);
+                        return int.Parse(displayNumber);
                     }
                     i++;
                 }
@@ -677,7 +676,7 @@ namespace WpfXamlPopup
                 " FROM __InstanceCreationEvent " +
                 "WITHIN  " + 10 +
                 "  WHERE TargetInstance ISA 'Win32_Process' " +
-                "   AND TargetInstance.Name = '" + ((string)processName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'") + "'";
+                "   AND TargetInstance.Name = '" + (processName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'") + "'";
             var watcher = new ManagementEventWatcher(@"\\.\root\CIMV2", queryString);
             watcher.EventArrived += ProcessStarted;
             watcher.Start();
@@ -763,7 +762,7 @@ namespace WpfXamlPopup
                " FROM __InstanceDeletionEvent " +
                "WITHIN  " + 10 +
                "  WHERE TargetInstance ISA 'Win32_Process' " +
-               "   AND TargetInstance.Name = '" + ((string)processName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'") + "'";
+               "   AND TargetInstance.Name = '" + (processName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'") + "'";
             var watcher = new ManagementEventWatcher(@"\\.\root\CIMV2", queryString);
             watcher.EventArrived += ProcessEnded;
             watcher.Start();

@@ -20,11 +20,9 @@ namespace UCCNotify.UCCCore
 
         private void RefreshInfoText()
         {
-            string infoText = "Press CALL Button to Join Current Meeting" +
+            Screen.InfoText = "Press CALL Button to Join Current Meeting" +
                 "\n\nCurrent Meeting:\n" + "   " + CurrentMeetingText + 
                 "\nNext Meeting:\n" + "   " + NextMeetingText;
-
-            Screen.InfoText = infoText;
         }
 
         public void SetCurrentMeeting(string meetingText)
@@ -44,8 +42,7 @@ namespace UCCNotify.UCCCore
         /// </summary>
         public void StartingMeeting()
         {
-            string startText = "Starting Meeting: " + "  " + CurrentMeetingText + "\n\nPress DECLINE Button to Cancel";
-            Screen.InfoText = startText;
+            Screen.InfoText = "Starting Meeting: " + "  " + CurrentMeetingText + "\n\nPress DECLINE Button to Cancel";
         }
 
         public void ShowScreen()

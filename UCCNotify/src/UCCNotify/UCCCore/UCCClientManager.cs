@@ -183,7 +183,7 @@ namespace UCCNotify.UCCCore
         public void RepriotizeQueue(object con, UCCTypes uccType, string conversationID, string participantName)
         {
             var givenUccType = uccType;
-            var countIndex = 0;
+            var matchCount = 0;
             do
             {
                 IEnumerable<ConversationDetails> getTempConversationObjectFromCallQueueManagerList = null;
@@ -200,12 +200,12 @@ namespace UCCNotify.UCCCore
                                                                         select i;
                 }
 
-                countIndex = getTempConversationObjectFromCallQueueManagerList.Count();
-                if (countIndex != 0)
+                matchCount = getTempConversationObjectFromCallQueueManagerList.Count();
+                if (matchCount != 0)
                 {
                     CallQueueManager.Instance.ConversationManagerList.Remove(getTempConversationObjectFromCallQueueManagerList.FirstOrDefault());
                 }
-            } while (countIndex != 0);
+            } while (matchCount != 0);
 
             //Insert the High Priority Call in First
             CallQueueManager.Instance.AddConverstionToQueueManager(con, givenUccType, conversationID, "ACTIVE", true);
@@ -276,11 +276,11 @@ namespace UCCNotify.UCCCore
                         //Decline all lync calls
                         callQueueList = CallQueueManager.Instance.ConversationManagerList.ToList();
                         callQueueList = callQueueList.ToList();
-                        foreach (var callPriorityIndex in callQueueList)
+                        foreach (var queuedCall in callQueueList)
                         {
-                            if (callPriorityIndex.UccType == UCCTypes.LYNC)
+                            if (queuedCall.UccType == UCCTypes.LYNC)
                             {
-                                UCCNotify.UCCClients.LYNCAdapter.Instance.TerminateAllLyncCalls(callPriorityIndex.ConversationObject);
+                                UCCNotify.UCCClients.LYNCAdapter.Instance.TerminateAllLyncCalls(queuedCall.ConversationObject);
                             }
                         }
                     }
@@ -466,8 +466,8 @@ namespace UCCNotify.UCCCore
 
         private void AcceptSingleCall()
         {
-            var isLync = CallQueueManager.Instance.ConversationManagerList?.FirstOrDefault();
-            if (isLync != null)
+            var firstCall = CallQueueManager.Instance.ConversationManagerList?.FirstOrDefault();
+            if (firstCall != null)
             {
                 var invokeApp = CallQueueManager.Instance.ConversationManagerList?.FirstOrDefault()?.UccType;
                 if (invokeApp == UCCTypes.LYNC)
@@ -579,8 +579,8 @@ namespace UCCNotify.UCCCore
 
         private void DeclineSingleCall()
         {
-            var isLync = CallQueueManager.Instance.ConversationManagerList?.FirstOrDefault();
-            if (isLync != null)
+            var firstCall = CallQueueManager.Instance.ConversationManagerList?.FirstOrDefault();
+            if (firstCall != null)
             {
                 var invokeApp = CallQueueManager.Instance.ConversationManagerList?.FirstOrDefault()?.UccType;
                 if (invokeApp == UCCTypes.LYNC)
@@ -631,21 +631,21 @@ namespace UCCNotify.UCCCore
             }
             else//Reject the Latest Incomming call
             {
-                var ongoingCallList = new List<ConversationDetails>();
-                ongoingCallList = call.Where(x => x.CallStatus == "INCOMING").OrderByDescending(x => x.CallAddedTime).ToList();
-                if (ongoingCallList.Count != 0)
+                var incomingCallList = new List<ConversationDetails>();
+                incomingCallList = call.Where(x => x.CallStatus == "INCOMING").OrderByDescending(x => x.CallAddedTime).ToList();
+                if (incomingCallList.Count != 0)
                 {
-                    if (ongoingCallList[0].UccType == default(UCCTypes) || ongoingCallList[0].ConversationObject == null)//If the app type is not known just return for now
+                    if (incomingCallList[0].UccType == default(UCCTypes) || incomingCallList[0].ConversationObject == null)//If the app type is not known just return for now
                     {
                         return;
                     }
-                    var invokeApp = ongoingCallList[0].UccType;
+                    var invokeApp = incomingCallList[0].UccType;
                     switch (invokeApp)
                     {
                         case UCCTypes.LYNC:
                             {
-                                UCCNotify.UCCClients.LYNCAdapter.Instance.DeclineLyncCall(ongoingCallList[0].ConversationObject, false);
-                                CallQueueManager.Instance.DeleteConversationFromQueueManager(ongoingCallList[0].ConversationObject, UCCTypes.LYNC, ongoingCallList[0].ConversationID, false, false, true);
+                                UCCNotify.UCCClients.LYNCAdapter.Instance.DeclineLyncCall(incomingCallList[0].ConversationObject, false);
+                                CallQueueManager.Instance.DeleteConversationFromQueueManager(incomingCallList[0].ConversationObject, UCCTypes.LYNC, incomingCallList[0].ConversationID, false, false, true);
                                 break;
                             }
                     }
@@ -743,8 +743,7 @@ namespace UCCNotify.UCCCore
             try
             {
                 //To check if there are current calls.
-                var queCount = QueueCount;
-                switch (queCount)
+                switch (QueueCount)
                 {
                     case 0:
                         {
@@ -766,8 +765,8 @@ namespace UCCNotify.UCCCore
                                     if (conversationObject != null && callStatus == "ACTIVE")
                                     {
                                         // Is there only one screen?
-                                        var screenCount = System.Windows.Forms.Screen.AllScreens;
-                                        if (screenCount.Length == 1)
+                                        var screens = System.Windows.Forms.Screen.AllScreens;
+                                        if (screens.Length == 1)
                                         {
                                             ShareSingleScreen(conversationObject);
                                         }
@@ -817,8 +816,7 @@ namespace UCCNotify.UCCCore
             try
             {
                 //To check if there are current calls. If no, video mute will not happen.
-                var queCount = QueueCount;
-                switch (queCount)
+                switch (QueueCount)
                 {
                     case 0:
                         {
