@@ -501,13 +501,13 @@ namespace QualaLio.UCCoreAudio
                     // check keeps one MultimediaDevice per endpoint.
                     if (!(_MicDevices.Any(x => x.ID == mmDevice.ID)))
                     {
-                        MultimediaDevice HidDevice = new MultimediaDevice(mmDevice);
-                        HidDevice.UpdateMuteStatus += Device_UpdateMicMuteStatus;
+                        MultimediaDevice micDevice = new MultimediaDevice(mmDevice);
+                        micDevice.UpdateMuteStatus += Device_UpdateMicMuteStatus;
                         // Subscribed before InitDevice so a status change raised during init is
                         // not lost; added to the list last so others never see an uninitialised
                         // device.
-                        HidDevice.InitDevice();                                                
-                        _MicDevices = new List<MultimediaDevice>(_MicDevices) { HidDevice };
+                        micDevice.InitDevice();                                                
+                        _MicDevices = new List<MultimediaDevice>(_MicDevices) { micDevice };
 
                         Global.Log.Verbose("MicDevice Added - Friendly name = " + mmDevice.FriendlyName + ", ID = " + mmDevice.ID);
                     }
@@ -529,11 +529,11 @@ namespace QualaLio.UCCoreAudio
                     Monitor.Enter(_SpeakerListLock);
                     if (!_SpeakerDevices.Any(x => x.ID == mmDevice.ID))
                     {
-                        MultimediaDevice HidDevice = new MultimediaDevice(mmDevice);
-                        HidDevice.UpdateMuteStatus += Device_UpdateSpeakerMuteStatus;
-                        HidDevice.UpdateMasterVolume += Device_UpdateMasterVolume;
-                        HidDevice.InitDevice();
-                        _SpeakerDevices = new List<MultimediaDevice>(_SpeakerDevices) { HidDevice };
+                        MultimediaDevice speakerDevice = new MultimediaDevice(mmDevice);
+                        speakerDevice.UpdateMuteStatus += Device_UpdateSpeakerMuteStatus;
+                        speakerDevice.UpdateMasterVolume += Device_UpdateMasterVolume;
+                        speakerDevice.InitDevice();
+                        _SpeakerDevices = new List<MultimediaDevice>(_SpeakerDevices) { speakerDevice };
 
                         Global.Log.Verbose("SpeakerDevice Added - Friendly name = " + mmDevice.FriendlyName + ", ID = " + mmDevice.ID);
                     }

@@ -288,9 +288,8 @@ namespace UCCNotify.UCCUtilities
                             // retried on later calls.
                             RigelServiceInfo = true;
 
-                            string systemdirectory = Environment.SystemDirectory; //sytem32 path
                             // pnputil is taken from the system directory, not from PATH.
-                            string path = Path.Combine(systemdirectory, "pnputil.exe");
+                            string path = Path.Combine(Environment.SystemDirectory, "pnputil.exe");
 
                             // With UseShellExecute false, the "runas" verb does not raise
                             // elevation, so pnputil runs with the current process's rights.
@@ -452,22 +451,22 @@ namespace UCCNotify.UCCUtilities
                             // An accessory with no PID value is added under key 0.
                             int usbId = 0;
 
-                            string[] regSubKeyNames = regKeyAccessory.GetValueNames();
-                            foreach (string subKeyName in regSubKeyNames)
+                            string[] valueNames = regKeyAccessory.GetValueNames();
+                            foreach (string valueName in valueNames)
                             {
-                                switch (subKeyName)
+                                switch (valueName)
                                 {
                                     case "IsUCC":
                                         // IsUCC must hold text that Convert.ToBoolean accepts,
                                         // such as "True" or "False"; a DWORD value 1 becomes "1"
                                         // and throws.
-                                        isUccZone = Convert.ToBoolean(regKeyAccessory.GetValue(subKeyName).ToString());
+                                        isUccZone = Convert.ToBoolean(regKeyAccessory.GetValue(valueName).ToString());
                                         break;
 
                                     case "PID":
                                         // PID is read as hexadecimal, for example "0D66" gives
                                         // 3430.
-                                        usbId = Convert.ToInt32(regKeyAccessory.GetValue(subKeyName).ToString(), 16);
+                                        usbId = Convert.ToInt32(regKeyAccessory.GetValue(valueName).ToString(), 16);
                                         break;
 
                                     default:
@@ -658,33 +657,33 @@ namespace UCCNotify.UCCUtilities
             // the order of the checks decides which title is returned.
             try
             {
-                IntPtr W1 = WindowHooks.FindWindow(null, Lync);
-                IntPtr W2 = WindowHooks.FindWindow(null, LyncBasic);
-                IntPtr W3 = WindowHooks.FindWindow(null, SFB);
-                IntPtr W4 = WindowHooks.FindWindow(null, MicrosoftSFB);
-                IntPtr W5 = WindowHooks.FindWindow(null, SFB2016);
-                IntPtr W6 = WindowHooks.FindWindow(null, BasicSfB2016);
-                if (W1 != IntPtr.Zero)
+                IntPtr lyncWindow = WindowHooks.FindWindow(null, Lync);
+                IntPtr lyncBasicWindow = WindowHooks.FindWindow(null, LyncBasic);
+                IntPtr sfbWindow = WindowHooks.FindWindow(null, SFB);
+                IntPtr microsoftSfbWindow = WindowHooks.FindWindow(null, MicrosoftSFB);
+                IntPtr sfb2016Window = WindowHooks.FindWindow(null, SFB2016);
+                IntPtr basicSfb2016Window = WindowHooks.FindWindow(null, BasicSfB2016);
+                if (lyncWindow != IntPtr.Zero)
                 {
                    return Lync;
                 }
-                else if (W2 != IntPtr.Zero)
+                else if (lyncBasicWindow != IntPtr.Zero)
                 {
                    return LyncBasic;
                 }
-                else if (W3 != IntPtr.Zero)
+                else if (sfbWindow != IntPtr.Zero)
                 {
                    return SFB;
                 }
-                else if (W4 != IntPtr.Zero)
+                else if (microsoftSfbWindow != IntPtr.Zero)
                 {
                    return MicrosoftSFB;
                 }
-                else if (W5 != IntPtr.Zero)
+                else if (sfb2016Window != IntPtr.Zero)
                 {
                    return SFB2016;
                 }
-                else if (W6 != IntPtr.Zero)
+                else if (basicSfb2016Window != IntPtr.Zero)
                 {
                     return BasicSfB2016;
                 }
@@ -733,8 +732,7 @@ namespace UCCNotify.UCCUtilities
                 IntPtr handle = new IntPtr(windowId);
                 uint processId;
                 WindowHooks.GetWindowThreadProcessId(handle, out processId);
-                var processIcon = GetProcessIcon((int)processId);
-                return processIcon;
+                return GetProcessIcon((int)processId);
             }
             catch (Exception e)
             {
