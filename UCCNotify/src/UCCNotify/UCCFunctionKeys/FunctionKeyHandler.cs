@@ -37,25 +37,25 @@ namespace UCCNotify.UCCFunctionKeys
             // Check if the system supports the built-in monitor and brightness controlling
             try
             {
-                byte[] CurrentBrightness = GetLaptopBrightnessLevels();
+                byte[] BrightnessLevels = GetLaptopBrightnessLevels();
                 int CurrentLevel = GetLaptopCurrentBrightness();
                 // Index is the position of the current brightness in the supported level table, or
                 // -1 when the current value is not in the table.
-                int index = Array.IndexOf(CurrentBrightness, (byte)CurrentLevel);
+                int index = Array.IndexOf(BrightnessLevels, (byte)CurrentLevel);
                 // A step is a tenth of the table, at least one position: 10 in a 101-entry table
                 // (0..100), 1 in an 11-entry one.
-                int step = Math.Max(1, CurrentBrightness.Length / 10);
+                int step = Math.Max(1, BrightnessLevels.Length / 10);
 
                 // The process brightens if and only if the current brightness is less
                 // than the maximum supported value
-                if (index < CurrentBrightness.Length - 1)
+                if (index < BrightnessLevels.Length - 1)
                 {
                     // The step is in table positions, not in brightness units. With a 101-entry
                     // table (0..100), position 40 moves to 50.
-                    if (index > CurrentBrightness.Length - 1 - step)
+                    if (index > BrightnessLevels.Length - 1 - step)
                     {
                         // Less than a step from the top goes to the last position.
-                        index = CurrentBrightness.Length - 1;
+                        index = BrightnessLevels.Length - 1;
                     }
                     else if (index < step)
                     {
@@ -80,14 +80,14 @@ namespace UCCNotify.UCCFunctionKeys
                     byte NewLevel;
                     try
                     {
-                        NewLevel = CurrentBrightness[index];
+                        NewLevel = BrightnessLevels[index];
                     }
                     catch (Exception)
                     {
                         // The index stays inside the table, so this is not reached; the fallback
                         // assumes a table of at least 100 entries.
                         index = 99;
-                        NewLevel = CurrentBrightness[index];
+                        NewLevel = BrightnessLevels[index];
                     }
                     
                     Global.Log.Verbose("Level High: {0}", NewLevel.ToString());
@@ -110,14 +110,14 @@ namespace UCCNotify.UCCFunctionKeys
             // Check if the system supports the built-in monitor and brightness controlling
             try
             {
-                byte[] CurrentBrightness = GetLaptopBrightnessLevels();
+                byte[] BrightnessLevels = GetLaptopBrightnessLevels();
                 int CurrentLevel = GetLaptopCurrentBrightness();
                 // The same -1 case as the brighten path: a current level not in the table. It
                 // skips both branches below and is read at position -1, which throws and is only
                 // logged, unless the flag adjustment first raises it to 0.
-                int index = Array.IndexOf(CurrentBrightness, (byte)CurrentLevel);
+                int index = Array.IndexOf(BrightnessLevels, (byte)CurrentLevel);
                 // The same step as the brighten path, a tenth of the table.
-                int step = Math.Max(1, CurrentBrightness.Length / 10);
+                int step = Math.Max(1, BrightnessLevels.Length / 10);
 
                 if (index > 0)
                 {
@@ -148,7 +148,7 @@ namespace UCCNotify.UCCFunctionKeys
                 }
 
                 // A table with no entries (no WMI instance) throws here. The catch only logs it.
-                byte NewLevel = CurrentBrightness[index];
+                byte NewLevel = BrightnessLevels[index];
                 Global.Log.Verbose("Level DIM: {0}", NewLevel.ToString());
                 SetLaptopMonitorBrightness(NewLevel);
             }
@@ -178,7 +178,7 @@ namespace UCCNotify.UCCFunctionKeys
                 else
                 {
                     //Window not found need to start process. 
-                    string ccName = String.Empty;
+                    string osCaption = String.Empty;
                     // Process lookup names carry no ".exe" extension.
                     Process[] allOutlookProcessrecords = System.Diagnostics.Process.GetProcessesByName("Outlook");
 
@@ -191,7 +191,7 @@ namespace UCCNotify.UCCFunctionKeys
                             {
                                 // The product caption is read from WMI because the version numbers
                                 // alone are not used here to tell the newer OS apart.
-                                ccName = property.Value.ToString();
+                                osCaption = property.Value.ToString();
                                 break;
                             }
                         }
@@ -202,7 +202,7 @@ namespace UCCNotify.UCCFunctionKeys
                     // started with the calendar folder switch.
                     if (allOutlookProcessrecords == null || allOutlookProcessrecords.Length == 0)
                     {
-                        if (ccName.Contains("Windows 10"))
+                        if (osCaption.Contains("Windows 10"))
                         {
                             Process.Start("outlookcal://");
                         }
@@ -313,22 +313,22 @@ namespace UCCNotify.UCCFunctionKeys
             try
             {
                 uint threadId;
-                uint windowThreadProcessId;
+                uint foregroundThreadId;
                 uint currentThreadId;
 
                 currentThreadId = WindowHooks.GetCurrentThreadId();
                 // The first value returned is the owning thread id of the foreground window. The
                 // out parameter gets the process id and is then overwritten.
-                windowThreadProcessId = WindowHooks.GetWindowThreadProcessId(WindowHooks.GetForegroundWindow(), out threadId);
+                foregroundThreadId = WindowHooks.GetWindowThreadProcessId(WindowHooks.GetForegroundWindow(), out threadId);
                 // This reuses the variable: after this line, threadId holds the target window's
                 // thread id, not a process id.
                 threadId = WindowHooks.GetWindowThreadProcessId(handle, out threadId);
 
-                if (currentThreadId != windowThreadProcessId)
+                if (currentThreadId != foregroundThreadId)
                 {
                     // Attaching input queues to the foreground thread lets SetForegroundWindow
                     // succeed from a background process, which Windows otherwise blocks.
-                    WindowHooks.AttachThreadInput(currentThreadId, windowThreadProcessId, true);
+                    WindowHooks.AttachThreadInput(currentThreadId, foregroundThreadId, true);
                 }
 
                 if (threadId != currentThreadId)
@@ -411,9 +411,9 @@ namespace UCCNotify.UCCFunctionKeys
                     WindowHooks.AttachThreadInput(threadId, currentThreadId, false);
                 }
 
-                if (currentThreadId != windowThreadProcessId)
+                if (currentThreadId != foregroundThreadId)
                 {
-                    WindowHooks.AttachThreadInput(currentThreadId, windowThreadProcessId, false);
+                    WindowHooks.AttachThreadInput(currentThreadId, foregroundThreadId, false);
                 }
             }
             catch (Exception ex)
@@ -494,10 +494,9 @@ namespace UCCNotify.UCCFunctionKeys
             {
                 // Control panel needs to be opened if and only if the supported keyboard
                 // is present
-                bool bF10Exist = AccessoryHandler.ActiveAccessories.Any(kb => kb.IsF10Support);
                 // Only opens when at least one connected accessory has the product id that carries
                 // this key.
-                if (bF10Exist)
+                if (AccessoryHandler.ActiveAccessories.Any(kb => kb.IsF10Support))
                 {
                     Process.Start("control.exe");
                 }

@@ -73,21 +73,20 @@ namespace UCCNotify.UCCIO
             {
                 ActiveAccessories.Clear();
 
-                foreach (var VendorID in HPSupportAccessories.Keys)
+                foreach (var productId in HPSupportAccessories.Keys)
                 {
                     // Only devices on interface 1, collections 2 to 4 are kept; other opened
                     // handles are closed again so none are left open.
-                    if (HidDevices.Enumerate(0x3F0, new[] { VendorID }) != null)
+                    if (HidDevices.Enumerate(0x3F0, new[] { productId }) != null)
                     {
-                        IEnumerable<HidDevice> devices = HidDevices.Enumerate(0x3F0, new[] { VendorID });
+                        IEnumerable<HidDevice> devices = HidDevices.Enumerate(0x3F0, new[] { productId });
                         foreach (HidDevice hidDevice in devices.ToList())
                         {
                             hidDevice.OpenDevice();
                             string devicePath = hidDevice.DevicePath;
                             if (hidDevice.IsOpen && (devicePath.Contains ("mi_01&col02") || devicePath.Contains ("mi_01&col03") || devicePath.Contains("mi_01&col04")))
                             {
-                                Accessory accessory = new Accessory(hidDevice, 0x3F0, VendorID, HPSupportAccessories[VendorID]);
-                                ActiveAccessories.Add(accessory);
+                                ActiveAccessories.Add(new Accessory(hidDevice, 0x3F0, productId, HPSupportAccessories[productId]));
                             }
                             else
                             {

@@ -163,8 +163,7 @@ namespace UCCNotify.UCCIO
             {
                 wpfKey = wpfKeyEventArgs.Key;
             }
-            Keys winformsKey = (Keys)KeyInterop.VirtualKeyFromKey(wpfKey) | winformsModifiers;
-            return new KeyEventArgs(winformsKey);
+            return new KeyEventArgs((Keys)KeyInterop.VirtualKeyFromKey(wpfKey) | winformsModifiers);
         }
 
         /// <summary>

@@ -783,9 +783,9 @@ namespace UCCNotify.UCCIO
                     {
                         LEDstate = (ShareState == true) ? ((int)LEDState.OnCall) : ((int)LEDState.Default);
 
-                        string inputParams2 = "<?xml version=\"1.0\" encoding=\"utf-8\"?><SetLedStateInput xmlns=\"schemas-hp-com.casl\"><Input><Data><SharePresentState>true</SharePresentState><LedState>" + LEDstate + "</LedState></Data></Input></SetLedStateInput>";
+                        string shareInputParams = "<?xml version=\"1.0\" encoding=\"utf-8\"?><SetLedStateInput xmlns=\"schemas-hp-com.casl\"><Input><Data><SharePresentState>true</SharePresentState><LedState>" + LEDstate + "</LedState></Data></Input></SetLedStateInput>";
 
-                        LedStatePutCommand.Set("LED.State", inputParams2);
+                        LedStatePutCommand.Set("LED.State", shareInputParams);
                     }
                 }
             }
